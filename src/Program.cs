@@ -63,7 +63,7 @@ namespace DllFix
                 if (!cliFirst)
                 {
                     Console.WriteLine("SELFCHECK BUSY: 另一个自检进程正在运行（共用下载缓存），请等待其结束后重试。");
-                    Log.Error("selfcheck refused: another selfcheck instance is running");
+                    Log.Error("selfcheck refused: another selfcheck instance is running", null);
                     // Exit code 3 tells a calling script that another self-check held the mutex
                     // and nothing was run.
                     return 3;
@@ -76,7 +76,7 @@ namespace DllFix
                 _mutex = new Mutex(true, "telriRel_DLLFixer_Rebuild_SingleInstance", out first);
                 if (!first)
                 {
-                    MessageBox.Show("程序已在运行。", "DllSmith", MessageBoxButton.OK, MessageBoxImage.Information);
+                    Dlg.Info("DllSmith", "程序已在运行。");
                     // A second GUI launch is not an error, so it returns 0 after the notice.
                     return 0;
                 }
@@ -182,25 +182,7 @@ namespace DllFix
             }
             if (args != null && args.Length >= 1 && args[0] == "--preview-update")
             {
-                // 更新弹窗干跑：用假的更新记录显示 UpdateDialog。
-                var upp = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-                // A fixed record built in code fills the dialog, so nothing is downloaded or
-                // verified here.
-                var dlg = new DllFix.Ui.UpdateDialog(new DllFix.Core.UpdateInfo
-                {
-                    HasUpdate = true,
-                    Version = "1.4.0",
-                    Channel = "stable",
-                    Url = "https://203.0.113.10:9443/files/DllSmith-Setup-1.4.0.exe",
-                    Sha256 = new string('a', 64),
-                });
-                // Fills the progress display with 38 and a byte pair of 1,084,000 of 2,854,000 so
-                // the in-progress layout can be seen.
-                dlg.SetProgress(38, 1084 * 1000L, 2854 * 1000L);
-                dlg.Show();
-                // Run blocks until something calls Shutdown, and its result becomes the process
-                // exit code.
-                return upp.Run(dlg);
+                return PreviewUpdate();
             }
             if (args != null && args.Length >= 1 && args[0] == "--clean-cancel-test")
             {
@@ -271,6 +253,37 @@ namespace DllFix
             // The handler gets the count of catalogs fetched and the total requested, and only
             // logs them.
             CatalogCache.Refreshed += (ok, total) => Log.Info("catalog remote ready " + ok + "/" + total);
+            return RunGui();
+        }
+
+        // --preview-update: the update dialog filled from a fixed record, in a method of its own
+        // so that Mono compiles WPF types only when this switch runs.
+        private static int PreviewUpdate()
+        {
+            // 更新弹窗干跑：用假的更新记录显示 UpdateDialog。
+            var upp = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+            // A fixed record built in code fills the dialog, so nothing is downloaded or
+            // verified here.
+            var dlg = new DllFix.Ui.UpdateDialog(new DllFix.Core.UpdateInfo
+            {
+                HasUpdate = true,
+                Version = "1.4.0",
+                Channel = "stable",
+                Url = "https://203.0.113.10:9443/files/DllSmith-Setup-1.4.0.exe",
+                Sha256 = new string('a', 64),
+            });
+            // Fills the progress display with 38 and a byte pair of 1,084,000 of 2,854,000 so
+            // the in-progress layout can be seen.
+            dlg.SetProgress(38, 1084 * 1000L, 2854 * 1000L);
+            dlg.Show();
+            // Run blocks until something calls Shutdown, and its result becomes the process
+            // exit code.
+            return upp.Run(dlg);
+        }
+
+        // The window path, kept out of Main for the same reason.
+        private static int RunGui()
+        {
             var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
             // 未处理异常兜底：记录日志，首次提示一次，并标记为已处理
             app.DispatcherUnhandledException += (s, e) =>

@@ -74,8 +74,10 @@ namespace DllFix.Core
             get
             {
                 // Takes the root of the system directory, so a Windows install on D: gives "D:\";
-                // the fallback applies only when no root comes back.
-                string root = Path.GetPathRoot(Environment.SystemDirectory);
+                // the fallback applies only when no root comes back, as for an empty system
+                // directory (which GetPathRoot would refuse).
+                string sys = Environment.SystemDirectory;
+                string root = string.IsNullOrEmpty(sys) ? null : Path.GetPathRoot(sys);
                 return (!string.IsNullOrEmpty(root)) ? root : @"C:\";
             }
         }
