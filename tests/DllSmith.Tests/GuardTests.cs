@@ -12,19 +12,11 @@ namespace DllFix.Tests
     {
         static readonly string LocalApp = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
-        static string Dir(string name)
-        {
-            string d = Path.Combine(LocalApp, name);
-            if (Directory.Exists(d)) Directory.Delete(d, true);
-            Directory.CreateDirectory(d);
-            return d;
-        }
-
         [Fact]
         public void CheckDllTarget_RefusalsThenRegisteredPass()
         {
             Assert.StartsWith("目标路径不在允许的目录内", PathGuard.CheckDllTarget("/opt/dllsmith/x.dll"));
-            string d = Dir("DllSmithGuardTest");
+            string d = Exe.TempDir("DllSmithGuardTest", LocalApp);
             Assert.StartsWith("只允许覆盖 .dll / .msc", PathGuard.CheckDllTarget(Path.Combine(d, "x.txt")));
             Assert.Equal("目标位于 AppData\\Local\\Temp，拒绝写入", PathGuard.CheckDllTarget(Path.Combine(LocalApp, "Temp", "x.dll")));
             Assert.StartsWith("目标目录未登记", PathGuard.CheckDllTarget(Path.Combine(d, "x.dll")));

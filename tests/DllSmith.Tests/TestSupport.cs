@@ -62,9 +62,10 @@ namespace DllFix.Tests
             return new Undo(() => File.WriteAllText(file, before));
         }
 
-        public static string TempDir(string name)
+        /// <summary>An empty folder of that name, under the temp folder unless another parent is given.</summary>
+        public static string TempDir(string name, string parent = null)
         {
-            string d = Path.Combine(Path.GetTempPath(), name);
+            string d = Path.Combine(parent ?? Path.GetTempPath(), name);
             if (Directory.Exists(d)) Directory.Delete(d, true);
             Directory.CreateDirectory(d);
             return d;
