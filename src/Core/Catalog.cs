@@ -2,8 +2,9 @@
  * Loads catalog rows as CatalogItems. A key's rows come from the server cache when CatalogCache
  * holds them, else from the local file <key>.json found anywhere under the Json folder. Each row is
  * a JSON object whose fields are the CatalogItem property names in capitals; ToItem derives Name,
- * Kind, Check and IsDriver from them and keeps FILEPATH in its X:\ form. Runtime and system DLL
- * loads set the category and leave x64 rows out on a 32-bit OS.
+ * Kind (a row with PKGURL is a package), Check and IsDriver from them, keeps FILEPATH in its X:\
+ * form and leaves a blank VERSION null. Runtime and system DLL loads set the category and leave
+ * x64 rows out on a 32-bit OS.
  */
 using System;
 using System.Collections.Generic;
@@ -93,14 +94,15 @@ namespace DllFix.Core
                 OssKey = Json.GetString(d, "OSSKEY"),
                 Sha256 = Json.GetString(d, "SHA256"),
                 Arch = Json.GetString(d, "ARCH"),
-                Version = Json.GetString(d, "VERSION"),
             };
+            string version = Json.GetString(d, "VERSION");
+            it.Version = CatalogTrust.IsPlaceholder(version) ? null : version;
             bool hasPath = !CatalogTrust.IsPlaceholder(it.FilePath);
             bool hasName = !CatalogTrust.IsPlaceholder(it.DisplayName);
             it.Name = !CatalogTrust.IsPlaceholder(it.FileName) ? it.FileName : it.DisplayName;
-            if (CatalogTrust.IsSysdllKind(key)) it.Kind = ItemKind.SystemDll;
+            if (!CatalogTrust.IsPlaceholder(it.PkgUrl)) it.Kind = ItemKind.Archive;
+            else if (CatalogTrust.IsSysdllKind(key)) it.Kind = ItemKind.SystemDll;
             else if (hasPath) it.Kind = ItemKind.Redist;
-            else if (!CatalogTrust.IsPlaceholder(it.PkgUrl)) it.Kind = ItemKind.Archive;
             else it.Kind = ItemKind.Installer;
             if (hasPath && hasName) it.Check = CheckKind.Both;
             else if (hasPath) it.Check = CheckKind.FileExists;

@@ -61,17 +61,20 @@ namespace DllFix.Tests
                 "{\"FILENAME\":\"b.sys\",\"FILEPATH\":\"X:\\\\Windows\\\\System32\\\\drivers\\\\b.sys\",\"ARCH\":\"x64\"}," +
                 "{\"DISPLAYNAME\":\"C Runtime - 1.*\",\"DOWNLOAD\":\"https://dl.dllsmith.example/c.exe\",\"ARCH\":\"x86\"}," +
                 "{\"FILENAME\":\"d.dll\",\"DISPLAYNAME\":\"D Package\",\"PKGURL\":\"https://dl.dllsmith.example/d.zip\",\"MATCH\":\"d.dll\"}," +
-                "{\"DOWNLOAD\":\"https://dl.dllsmith.example/e.exe\",\"FILEPATH\":\"-\"}");
+                "{\"DOWNLOAD\":\"https://dl.dllsmith.example/e.exe\",\"FILEPATH\":\"-\",\"VERSION\":\"—\"}," +
+                "{\"FILENAME\":\"f.dll\",\"FILEPATH\":\"X:\\\\Windows\\\\System32\\\\f.dll\",\"PKGURL\":\"https://dl.dllsmith.example/f.zip\",\"VERSION\":\"9.1\"}");
             List<CatalogItem> all = Catalog.LoadRuntime("Test", "DllSmithTestCat", true);
-            Assert.Equal(5, all.Count);
+            Assert.Equal(6, all.Count);
             Assert.All(all, i => { Assert.Equal("Test", i.Category); Assert.Equal("DllSmithTestCat", i.SourceKey); });
-            Assert.Equal(new[] { ItemKind.Redist, ItemKind.Redist, ItemKind.Installer, ItemKind.Archive, ItemKind.Installer }, all.ConvertAll(i => i.Kind).ToArray());
-            Assert.Equal(new[] { CheckKind.Both, CheckKind.FileExists, CheckKind.MatchPattern, CheckKind.RegistryDisplayName, CheckKind.Unknown }, all.ConvertAll(i => i.Check).ToArray());
-            Assert.Equal(new[] { false, true, false, false, false }, all.ConvertAll(i => i.IsDriver).ToArray());
-            Assert.Equal(new[] { "a.dll", "b.sys", "C Runtime - 1.*", "d.dll", "" }, all.ConvertAll(i => i.Name).ToArray());
+            Assert.Equal(new[] { ItemKind.Redist, ItemKind.Redist, ItemKind.Installer, ItemKind.Archive, ItemKind.Installer, ItemKind.Archive }, all.ConvertAll(i => i.Kind).ToArray());
+            Assert.Equal(new[] { CheckKind.Both, CheckKind.FileExists, CheckKind.MatchPattern, CheckKind.RegistryDisplayName, CheckKind.Unknown, CheckKind.FileExists }, all.ConvertAll(i => i.Check).ToArray());
+            Assert.Equal(new[] { false, true, false, false, false, false }, all.ConvertAll(i => i.IsDriver).ToArray());
+            Assert.Equal(new[] { "a.dll", "b.sys", "C Runtime - 1.*", "d.dll", "", "f.dll" }, all.ConvertAll(i => i.Name).ToArray());
+            // A missing or placeholder VERSION stays null, so the page looks the installed one up.
+            Assert.Equal(new[] { null, null, null, null, null, "9.1" }, all.ConvertAll(i => i.Version).ToArray());
             Assert.Equal(@"X:\Windows\System32\a.dll", all[0].FilePath);
             // A 32-bit OS scans only its own set.
-            Assert.Equal(4, Catalog.LoadRuntime("Test", "DllSmithTestCat", false).Count);
+            Assert.Equal(5, Catalog.LoadRuntime("Test", "DllSmithTestCat", false).Count);
         }
 
         [Fact]

@@ -112,9 +112,9 @@ namespace DllFix.Tests
             string file = Path.Combine(Exe.TempDir("DllSmithReport"), "report.txt"), o;
             Assert.Equal(0, Exe.Run(out o, "--scan-report", file));
             string text = File.ReadAllText(file);
-            Assert.Contains("total=24 absent=23 present=1", text);
+            Assert.Contains("total=24 absent=24 present=0", text);
             Assert.Contains("SystemDll: absent=8 present=0", text);
-            Assert.Contains("DirectX: absent=2 present=1", text);
+            Assert.Contains("DirectX: absent=3 present=0", text);
         }
 
         [Fact]
