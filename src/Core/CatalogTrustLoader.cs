@@ -5,10 +5,11 @@
  * checks the content hash, the declared count, the RSA signature and each line's format. Validate
  * then compares the record with the delivered items and applies it to them only when every item is
  * covered. Each failure produces a ReadOnly or Offline record with a reason instead of an
- * exception.
+ * exception. A manifest that verifies registers the folder of each line's file with PathGuard.
  */
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Text;
 
 namespace DllFix.Core
@@ -316,6 +317,7 @@ namespace DllFix.Core
             // 4) 逐行解析 canonical keys
             //    行格式：  file|path|sha256   或退化成  file|path|
             //    多出的段忽略（只取前 3 段）
+            var signedDirs = new List<string>();
             if (actual > 0)
             {
                 foreach (string raw2 in lines.Split('\n'))
@@ -349,8 +351,12 @@ namespace DllFix.Core
                     // counts each hashed line.
                     t.ShaByKey[canonicalKey] = sha;
                     if (sha.Length > 0) t.HashedEntries++;
+                    string full = Paths.ResolveX(path);
+                    if (Path.IsPathRooted(full) && Path.GetFileName(full).Length > 0) signedDirs.Add(Path.GetDirectoryName(full));
                 }
             }
+            // 签名通过、每行都合法：登记各行文件所在目录，Program Files / AppData 下的目标只认这些目录
+            foreach (string dir in signedDirs) PathGuard.Register(dir);
             // A total of 0 falls back to the line count, so Validate's total check then always
             // passes.
             t.TotalEntries = total > 0 ? total : actual;

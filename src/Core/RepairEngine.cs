@@ -1,11 +1,11 @@
 /*
  * Repairs catalog rows one after another. A row first passes the catalog trust gate, then is
- * downloaded from the first candidate address that completes, checked against its signed hash,
- * and installed by kind: a file is made usable (Payload), checked by PathGuard, backed up and
- * copied over its target; a package has its MATCH member taken out first; an installer is run and
- * waited for. A rehearsal writes into a scratch folder and touches nothing real, and a dry run does
- * every step but the write and the installer run. Every change of a row goes through Post, so a
- * window can apply it on its own thread.
+ * downloaded from the first candidate address that completes (into a folder of its ARCH under the
+ * download folder), checked against its signed hash, and installed by kind: a file is made usable
+ * (Payload), checked by PathGuard, backed up and copied over its target; a package has its MATCH
+ * member taken out first; an installer is run and waited for. A rehearsal writes into a scratch
+ * folder and touches nothing real, and a dry run does every step but the write and the installer
+ * run. Every change of a row goes through Post, so a window can apply it on its own thread.
  */
 using System;
 using System.Collections.Generic;
@@ -86,17 +86,27 @@ namespace DllFix.Core
         {
             List<string> candidates = it.Kind == ItemKind.Archive ? ApiClient.Candidates(it.PkgUrl) : ApiClient.Candidates(it);
             if (candidates.Count == 0) throw new InvalidOperationException("没有可用的下载地址");
-            Paths.EnsureDir(Paths.DownloadDir);
+            // Rows of one file name for another ARCH land in their own folder.
+            string dir = CatalogTrust.IsPlaceholder(it.Arch) ? Paths.DownloadDir : Path.Combine(Paths.DownloadDir, it.Arch.Trim());
+            Paths.EnsureDir(dir);
             Exception last = null;
             foreach (string url in candidates)
             {
                 string name = CatalogTrust.UrlBase(url);
-                string dest = Path.Combine(Paths.DownloadDir, name.Length > 0 ? name : "download.bin");
-                try { Fetch(it, url, dest); return dest; }
+                string dest = Path.Combine(dir, name.Length > 0 ? name : "download.bin");
+                // A try writes a side file, so a failed one leaves an earlier download in place.
+                string part = dest + ".part";
+                try
+                {
+                    Fetch(it, url, part);
+                    UpdateService.TryDelete(dest);
+                    File.Move(part, dest);
+                    return dest;
+                }
                 catch (Exception ex)
                 {
                     last = ex;
-                    UpdateService.TryDelete(dest);
+                    UpdateService.TryDelete(part);
                     Log.Info("download failed: " + ApiClient.SafeUrl(url) + " | " + ex.Message);
                 }
             }

@@ -13,7 +13,7 @@ namespace DllFix.Tests
     {
         static readonly byte[] Xml = Encoding.ASCII.GetBytes("<?xml version=\"1.0\"?><MMC_ConsoleFile/>");
         static readonly byte[] Mz = { 0x4D, 0x5A, 0x90, 0x00, 0x03, 0x00, 0x00, 0x00 };
-        readonly FileServer _server = new FileServer(new Dictionary<string, byte[]> { { "DLL/t1.msc", Xml }, { "DLL/t1.dll", Mz } });
+        readonly FileServer _server = new FileServer(new Dictionary<string, byte[]> { { "DLL/t1.msc", Xml }, { "DLL/t1.dll", Mz }, { "DLL/x86/t1.dll", Xml } });
 
         public RepairEngineTests() { TestConfig.Set("", false); }
 
@@ -64,17 +64,25 @@ namespace DllFix.Tests
         }
 
         [Fact]
-        public void DownloadOnly_NamesTheDownloadedFile()
+        public void DownloadOnly_EachArchLandsApart_AndAFailedTryKeepsTheOtherRowsFile()
         {
-            CatalogItem it = Row("t1.dll", @"X:\Windows\System32\t1.dll");
-            it.Sha256 = Hashes.Sha256Hex(Mz);
+            CatalogItem x64 = Row("t1.dll", @"X:\Windows\System32\t1.dll"), x86 = Row("t1.dll", @"X:\Windows\SysWOW64\t1.dll");
+            CatalogItem gone = Row("t1.dll", @"X:\Windows\SysWOW64\t1.dll");
+            x64.Arch = "x64"; x86.Arch = gone.Arch = "x86";
+            x86.Download = _server.Root + "DLL/x86/t1.dll";
+            gone.Download = _server.Root + "DLL/gone/t1.dll";
+            x64.Sha256 = Hashes.Sha256Hex(Mz);
             var percents = new List<int>();
-            RepairEngine e = Run(it, x => { x.DownloadOnly = true; x.ItemProgress += (i, p, m) => percents.Add(p); });
-            string file = Path.Combine(Paths.DownloadDir, "t1.dll");
-            Assert.Equal(1, e.Success);
-            Assert.Equal(ItemState.Done, it.State);
-            Assert.Equal("已下载：" + file, it.Detail);
-            Assert.Equal(Mz, File.ReadAllBytes(file));
+            var e = new RepairEngine { DownloadOnly = true };
+            e.ItemProgress += (i, p, m) => percents.Add(p);
+            e.Run(new List<CatalogItem> { x64, x86, gone }, CancellationToken.None);
+            string file64 = Path.Combine(Paths.DownloadDir, "x64", "t1.dll"), file86 = Path.Combine(Paths.DownloadDir, "x86", "t1.dll");
+            Assert.Equal(2, e.Success);
+            Assert.Equal("已下载：" + file64, x64.Detail);
+            Assert.Equal("已下载：" + file86, x86.Detail);
+            Assert.Equal(ItemState.Failed, gone.State);
+            Assert.Equal(Mz, File.ReadAllBytes(file64));
+            Assert.Equal(Xml, File.ReadAllBytes(file86));
             Assert.Contains(100, percents);
         }
 
