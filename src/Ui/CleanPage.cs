@@ -198,8 +198,8 @@ namespace DllFix.Ui
             // 停止
             StyleBtn(_btnStop, "停止", false);
             _btnStop.Visibility = Visibility.Collapsed;
-            // Sets the shared CleanEngine.CancelRequested flag, which DoAction clears again before
-            // each run. The stop button disables itself so it takes only one click, and the status
+            // Sets the shared CleanEngine.CancelRequested flag, which BeginScan and DoAction clear
+            // again before each run. The stop button disables itself so it takes only one click, and the status
             // line shows the stopping message at 0%.
             _btnStop.Click += delegate { CleanEngine.CancelRequested = true; _btnStop.IsEnabled = false; Report("正在停止…", 0, true); };
             actions.Children.Add(_btnScan); actions.Children.Add(_btnAction); actions.Children.Add(_btnStop);
@@ -465,6 +465,8 @@ namespace DllFix.Ui
             if (_busy) return;
             EnterBusy(true);
             _items.Clear();
+            // Clears a stop request left from an earlier run, as DoAction does.
+            CleanEngine.CancelRequested = false;
             Report("正在扫描…", 0, true);
             // The mode is captured now, so the worker scans the mode that was active at click time
             // even if _mode changes later.

@@ -5,7 +5,8 @@
  * page reads earlier results back from ScanStore, and it moves the status-line subscription from
  * the old page to the new one. Once the window has rendered, a worker thread pings the server and
  * checks for an update; the answer is handled on the UI thread, where an accepted update is
- * downloaded into an UpdateDialog, its installer started and the application shut down.
+ * downloaded into an UpdateDialog, its installer started and the application shut down (a refused
+ * start is reported and the window stays). Closing the window ends the application.
  */
 using System;
 using System.Collections.Generic;
@@ -52,6 +53,8 @@ namespace DllFix.Ui
             Content = Build();
             // The update check runs once, after the first frame is on screen.
             ContentRendered += OnFirstRendered;
+            // The application runs until an explicit Shutdown, so closing this window ends it.
+            Closed += (s, e) => Application.Current.Shutdown();
             ShowPage(0);
         }
 
@@ -339,7 +342,12 @@ namespace DllFix.Ui
                         return;
                     }
                     dlg.SetStatus("下载完成，正在启动安装程序…");
-                    UpdateService.RunInstaller(info);
+                    if (!UpdateService.RunInstaller(info))
+                    {
+                        dlg.Close();
+                        Dlg.Error("更新失败", "安装程序未能启动（文件复核未通过或启动被拒绝）。\n详情见 Logs\\ 目录。");
+                        return;
+                    }
                     Application.Current.Shutdown();
                 }));
             }) { IsBackground = true }.Start();
