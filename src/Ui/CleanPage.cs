@@ -199,8 +199,8 @@ namespace DllFix.Ui
             StyleBtn(_btnStop, "停止", false);
             _btnStop.Visibility = Visibility.Collapsed;
             // Sets the shared CleanEngine.CancelRequested flag, which BeginScan and DoAction clear
-            // again before each run. The stop button disables itself so it takes only one click, and the status
-            // line shows the stopping message at 0%.
+            // again before each run. The stop button disables itself so it takes only one click,
+            // and the status line shows the stopping message at 0%.
             _btnStop.Click += delegate { CleanEngine.CancelRequested = true; _btnStop.IsEnabled = false; Report("正在停止…", 0, true); };
             actions.Children.Add(_btnScan); actions.Children.Add(_btnAction); actions.Children.Add(_btnStop);
             Grid.SetColumn(actions, 2);

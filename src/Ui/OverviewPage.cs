@@ -633,8 +633,8 @@ namespace DllFix.Ui
                 {
                     // Cleanup branch: sums Bytes over all cache entries, so entries of 300 and 700
                     // bytes give 1000. Total is the entry count and Missing stays 0, so this
-                    // section adds to checked items but never to missing. A stop request left by the
-                    // clean page is cleared first, as its own scans do.
+                    // section adds to checked items but never to missing. A stop request left by
+                    // the clean page is cleared first, as its own scans do.
                     CleanEngine.CancelRequested = false;
                     List<CleanItem> caches = CleanEngine.ScanCaches(null, null);
                     long bytes = 0;
