@@ -1293,7 +1293,15 @@ namespace DllFix
                 {
                     try
                     {
-                        using (var wc = new System.Net.WebClient()) { wc.Headers.Add("User-Agent", "telriRel-Rebuild/1.0"); wc.DownloadFile(url, tmp); }
+                        // A redirect is refused, as in ApiClient, so it can't lead past
+                        // IsFetchableUrl.
+                        var rq = (HttpWebRequest)WebRequest.Create(url); rq.UserAgent = "telriRel-Rebuild/1.0"; rq.AllowAutoRedirect = false;
+                        using (var resp = (HttpWebResponse)rq.GetResponse())
+                        using (var fs = File.Create(tmp))
+                        {
+                            if ((int)resp.StatusCode >= 300) throw new WebException("redirect refused: HTTP " + (int)resp.StatusCode);
+                            resp.GetResponseStream().CopyTo(fs);
+                        }
                         used = url; break;
                     }
                     catch (Exception e) { last = e; sb.AppendLine("fail    : " + url + " | " + e.Message); }

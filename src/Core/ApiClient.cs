@@ -135,10 +135,10 @@ namespace DllFix.Core
 
         public static string GetRaw(string url) { return GetRaw(url, MetaTimeoutMs); }
         /// <summary>
-        /// Every failure collapses to an empty string: policy rejection, timeout, or an HTTP error
-        /// status (GetResponse throws WebException for these). Callers therefore test with
-        /// IsNullOrEmpty instead of catching. Logged URLs pass through SafeUrl so query tokens stay
-        /// out of the log.
+        /// Every failure collapses to an empty string: policy rejection, a redirect, timeout, or an
+        /// HTTP error status (GetResponse throws WebException for these). Callers therefore test
+        /// with IsNullOrEmpty instead of catching. Logged URLs pass through SafeUrl so query tokens
+        /// stay out of the log.
         /// </summary>
         public static string GetRaw(string url, int timeoutMs)
         {
@@ -151,9 +151,13 @@ namespace DllFix.Core
                 r.ReadWriteTimeout = timeoutMs;
                 r.UserAgent = "DllSmith/1.4.1";
                 r.Proxy = null;  // system proxy can hang on some networks
+                r.AllowAutoRedirect = false;   // a redirect could lead past IsFetchableUrl
                 using (HttpWebResponse resp = (HttpWebResponse)r.GetResponse())
-                using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
-                    return sr.ReadToEnd();
+                {
+                    if ((int)resp.StatusCode >= 300) throw new WebException("redirect refused: HTTP " + (int)resp.StatusCode);
+                    using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
+                        return sr.ReadToEnd();
+                }
             }
             catch (Exception e)
             {
@@ -177,8 +181,10 @@ namespace DllFix.Core
                 r.ReadWriteTimeout = timeoutMs;
                 r.UserAgent = "DllSmith/1.4.1";
                 r.Proxy = null;
+                r.AllowAutoRedirect = false;   // a redirect could lead past IsFetchableUrl
                 using (HttpWebResponse resp = (HttpWebResponse)r.GetResponse())
                 {
+                    if ((int)resp.StatusCode >= 300) throw new WebException("redirect refused: HTTP " + (int)resp.StatusCode);
                     // Copies each header. Null keys are skipped, and an exception on one header is
                     // swallowed so it cannot lose the body.
                     foreach (string k in resp.Headers.AllKeys)

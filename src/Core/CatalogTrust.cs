@@ -114,6 +114,9 @@ namespace DllFix.Core
             return n;
         }
 
+        /// <summary>A copy whose State and Reason may change on their own; the key sets are shared.</summary>
+        public CatalogTrust Copy() { return (CatalogTrust)MemberwiseClone(); }
+
         public static CatalogTrust Offline(string reason)
         {
             return new CatalogTrust { State = CatalogTrustState.Offline, Reason = reason };

@@ -37,7 +37,7 @@ namespace DllFix.Core
         /// Cache and CacheAt are always written together under Sync, and a cache hit needs an entry
         /// in both.
         /// </summary>
-        private static readonly Dictionary<string, DateTime> CacheAt = new Dictionary<string, DateTime>();
+        private static readonly Dictionary<string, DateTime> CacheAt = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
         private static readonly object Sync = new object();
         private static readonly TimeSpan Ttl = TimeSpan.FromMinutes(10);
 
@@ -98,6 +98,8 @@ namespace DllFix.Core
 
             // 只有"签名通过且行格式合法"才算 Trusted
             if (t.State != CatalogTrustState.Trusted) return t;
+            // Each caller judges its own copy, so a failed check never changes the cached record.
+            t = t.Copy();
 
             // A null item list counts as zero items; this skips the item-count check but not the
             // empty-manifest check.
@@ -237,9 +239,9 @@ namespace DllFix.Core
         }
 
         /// <summary>
-        /// The checks run in a fixed order: content hash, count, signature presence, key id,
-        /// signature, then line format. Every early return leaves SignedKeys empty and State
-        /// ReadOnly.
+        /// The checks run in a fixed order: catalogue key, content hash, count, signature presence,
+        /// key id, signature, then line format. Every early return leaves SignedKeys empty and
+        /// State ReadOnly.
         /// </summary>
         private static CatalogTrust ParseAndVerify(Dictionary<string, object> d, string key)
         {
@@ -250,7 +252,7 @@ namespace DllFix.Core
             string sig = Json.GetString(d, "sig", "signature");
             string kid = Json.GetString(d, "kid");
             // The server's key, not the caller's, is the key that goes into the signed canonical
-            // string.
+            // string, and it must name the catalogue that was asked for.
             string respKey = Json.GetString(d, "key"); if (string.IsNullOrEmpty(respKey)) respKey = key;
             // A missing or non-numeric count reads as 0, which passes only when lines is blank.
             int count = ToInt(d, "count");
@@ -259,6 +261,12 @@ namespace DllFix.Core
             var t = new CatalogTrust();
             t.Key = respKey; t.Kid = kid;
             t.PublishedAt = Json.GetString(d, "published_at");
+            if (!string.Equals(respKey, key, StringComparison.OrdinalIgnoreCase))
+            {
+                t.State = CatalogTrustState.ReadOnly;
+                t.Reason = "清单属于另一个目录（请求 " + key + "，收到 " + respKey + "）";
+                return t;
+            }
 
             // 1) 内容自校验（防中途截断 / 镜像误伤）
             string contentSha = Hashes.Sha256Hex(Encoding.UTF8.GetBytes(lines));

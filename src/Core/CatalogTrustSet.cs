@@ -78,15 +78,17 @@ namespace DllFix.Core
                     // 优先用共享缓存里的 manifest 快照，避免再发一次 /manifest。
                     var inline = CatalogCache.GetManifest(key) ?? CatalogCache.InlineManifestFromHeaders(CatalogCache.GetHeaders(key));
                     var t = CatalogTrustLoader.Load(key, groupItems, inline);
-                    // Threads finish concurrently, so every write to ByKey takes the shared lock.
-                    lock (sync) result.ByKey[key] = t;
+                    // Threads finish concurrently, so every write to ByKey takes the shared lock; a
+                    // group that already timed out keeps its record.
+                    lock (sync) if (!result.ByKey.ContainsKey(key)) result.ByKey[key] = t;
                 });
                 th.IsBackground = true;
                 th.Start();
                 ths.Add(th);
             }
-            // 15 秒上限，避免单个挂死的清单阻塞 UI
-            foreach (var th in ths) th.Join(15000);
+            // 15 秒上限（所有目录合计），避免挂死的清单阻塞 UI
+            DateTime until = DateTime.UtcNow.AddSeconds(15);
+            foreach (var th in ths) th.Join(Math.Max(0, (int)(until - DateTime.UtcNow).TotalMilliseconds));
             // 还没回来的目录按只读处理
             lock (sync)
             {

@@ -270,7 +270,7 @@ namespace DllFix.Core
             try
             {
                 Uri u = new Uri(httpUrl);
-                int port = u.IsDefaultPort ? 8787 : u.Port;
+                int port = u.Port;
                 int hp = port == 8787 ? 9443 : (port == 80 ? 443 : port);
                 UriBuilder b = new UriBuilder("https", u.Host, hp);
                 b.Path = u.AbsolutePath;

@@ -136,7 +136,7 @@ namespace DllFix.Core
 
             // Each step moves one folder up. GetDirectoryName gives null at the drive root, which
             // ends the walk with false, and the 64-step cap bounds the loop. An ancestor whose
-            // attributes cannot be read also ends the walk with false.
+            // attributes cannot be read, such as a folder not made yet, is passed over.
             string d = full;
             for (int guard = 0; guard < 64; guard++)
             {
@@ -147,7 +147,7 @@ namespace DllFix.Core
                     var a = File.GetAttributes(d);
                     if ((a & FileAttributes.ReparsePoint) == FileAttributes.ReparsePoint) return true;
                 }
-                catch { return false; }
+                catch { }
             }
             return false;
         }
@@ -284,11 +284,6 @@ namespace DllFix.Core
                 Path.Combine(roamApp, "Tencent"),
                 Path.Combine(localApp, "Tencent"),
             };
-            // Both profile folders are added whole, so any folder below them, and each folder
-            // itself, passes the whitelist.
-            if (!string.IsNullOrEmpty(localApp)) roots.Add(localApp);
-            if (!string.IsNullOrEmpty(roamApp)) roots.Add(roamApp);
-
             foreach (string r in roots)
             {
                 if (string.IsNullOrEmpty(r)) continue;

@@ -20,8 +20,9 @@ namespace DllFix.Core
             // Paths containing quote/injection characters are rejected directly (defense in depth).
             if (s.IndexOf('"') >= 0 || s.IndexOf('\'') >= 0 || s.IndexOf('\n') >= 0 || s.IndexOf('\r') >= 0)
                 throw new ArgumentException("路径含非法字符（引号/换行），已拒绝：" + s);
-            // Under Windows quoting rules a trailing backslash inside the quotes escapes the closing quote.
-            s = s.TrimEnd('\\');
+            // Under Windows quoting rules a trailing backslash inside the quotes escapes the closing
+            // quote, so it is dropped; a drive root keeps its backslash doubled: "C:\\" reads as C:\.
+            s = s.EndsWith(":\\", StringComparison.Ordinal) ? s + "\\" : s.TrimEnd('\\');
             return "\"" + s + "\"";
         }
     }

@@ -222,10 +222,9 @@ namespace DllFix.Core
                 b.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
                 b.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
                 b.ChainPolicy.ExtraStore.Add(root);
-                // The bool returned by Build is ignored. Success depends only on which certificate
-                // ends up on top.
-                b.Build(leaf);
-                if (b.ChainElements.Count == 0) return false;
+                // Build must succeed, so every signature up to the root verifies; a top certificate
+                // that only copies the pinned key fails here.
+                if (!b.Build(leaf) || b.ChainElements.Count == 0) return false;
                 var ce = b.ChainElements[b.ChainElements.Count - 1].Certificate;
                 // Trust evidence: the topmost element must be the pinned root
                 // (by thumbprint comparison with our pinned root cert).

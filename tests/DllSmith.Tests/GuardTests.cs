@@ -1,6 +1,7 @@
 // PathGuard's target and clean-root rules as this machine can reach them, ApiClient's fetch
 // policy, and Config's http handling.
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using DllFix.Core;
@@ -25,6 +26,8 @@ namespace DllFix.Tests
             string link = Path.Combine(d, "link");
             Process.Start("ln", "-s " + Exe.TempDir("DllSmithGuardElsewhere") + " " + link).WaitForExit();
             Assert.StartsWith("目标路径上存在目录联接/符号链接", PathGuard.CheckDllTarget(Path.Combine(link, "x.dll")));
+            // A folder not made yet under the link does not end the walk before the link.
+            Assert.StartsWith("目标路径上存在目录联接/符号链接", PathGuard.CheckDllTarget(Path.Combine(link, "new", "x.dll")));
             Assert.StartsWith("路径含目录联接/符号链接", PathGuard.CheckCleanRoot(link));
             Directory.Delete(d, true);
         }
@@ -33,7 +36,7 @@ namespace DllFix.Tests
         public void CheckCleanRoot_OnlyWhitelistedFolders()
         {
             Assert.Null(PathGuard.CheckCleanRoot(Exe.TempDir("DllSmithCleanRoot")));
-            Assert.Null(PathGuard.CheckCleanRoot(LocalApp));
+            Assert.StartsWith("不在清理白名单内", PathGuard.CheckCleanRoot(LocalApp));
             Assert.StartsWith("不在清理白名单内", PathGuard.CheckCleanRoot("/opt"));
         }
 
@@ -83,9 +86,21 @@ namespace DllFix.Tests
         }
 
         [Fact]
+        public void GetRaw_FollowsNoRedirectToAPrivateHost()
+        {
+            using (var server = new FileServer(new Dictionary<string, byte[]> { { "inside", new byte[] { 65 } } }))
+            {
+                server.Moved["away"] = server.Root.Replace("dllsmith.test", "127.0.0.1") + "inside";
+                Assert.Equal("", ApiClient.GetRaw(server.Root + "away"));
+                Assert.Equal(1, server.Requests);
+            }
+        }
+
+        [Fact]
         public void Config_UpgradesHttpUnlessInsecureIsAllowed()
         {
             Assert.Equal("https://h:9443", Config.UpgradeToHttps("http://h:8787"));
+            Assert.Equal("https://h", Config.UpgradeToHttps("http://h"));
             Assert.Equal("https://h:8080/api", Config.UpgradeToHttps("http://h:8080/api/"));
             using (Exe.Config("{\"server\": \"http://dllsmith.test:8787/\"}"))
             {

@@ -109,12 +109,13 @@ namespace DllFix.Tests
         }
     }
 
-    /// <summary>The test's own HTTP listener serving fixed bodies by path, at http://dllsmith.test:PORT/.</summary>
+    /// <summary>The test's own HTTP listener serving fixed bodies by path, at http://dllsmith.test:PORT/, and redirects from Moved.</summary>
     sealed class FileServer : IDisposable
     {
         readonly HttpListener _l = new HttpListener();
         readonly Dictionary<string, byte[]> _files;
         public readonly string Root;
+        public readonly Dictionary<string, string> Moved = new Dictionary<string, string>();
         public int Requests;
 
         public FileServer(Dictionary<string, byte[]> files)
@@ -135,6 +136,8 @@ namespace DllFix.Tests
                 try { ctx = _l.GetContext(); } catch { return; }
                 Interlocked.Increment(ref Requests);
                 byte[] body;
+                string to;
+                if (Moved.TryGetValue(ctx.Request.Url.AbsolutePath.TrimStart('/'), out to)) { ctx.Response.Redirect(to); ctx.Response.Close(); continue; }
                 ctx.Response.StatusCode = _files.TryGetValue(ctx.Request.Url.AbsolutePath.TrimStart('/'), out body) ? 200 : 404;
                 body = body ?? new byte[0];
                 ctx.Response.ContentLength64 = body.Length;

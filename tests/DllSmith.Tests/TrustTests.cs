@@ -108,7 +108,11 @@ namespace DllFix.Tests
             using (var server = new FileServer(new Dictionary<string, byte[]> { { "api/v1/manifest", Encoding.UTF8.GetBytes(body) } }))
             {
                 TestConfig.Set(server.Root.TrimEnd('/'), true);
-                try { Assert.Equal("清单未签名（服务端 sig 为空）", CatalogTrustLoader.Load("k-unsigned", Items).Reason); }
+                try
+                {
+                    Assert.Equal("清单未签名（服务端 sig 为空）", CatalogTrustLoader.Load("k-unsigned", Items).Reason);
+                    Assert.Equal("清单属于另一个目录（请求 k-other，收到 k-unsigned）", CatalogTrustLoader.Load("k-other", Items).Reason);
+                }
                 finally { TestConfig.Set("", false); }
             }
         }
