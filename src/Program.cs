@@ -1198,8 +1198,8 @@ namespace DllFix
                     // The body is cut to 200 characters so the report stays short.
                     sb.AppendLine("body   : " + (body.Length > 200 ? body.Substring(0, 200) : body));
                     sb.AppendLine("pin    : " + (badPin ? "BROKEN(=expected fail)" : "builtin root"));
-                    sb.AppendLine("result : HANDSHAKE OK");
-                    exit = 0;
+                    sb.AppendLine("result : HANDSHAKE OK" + (badPin ? " - the broken pin was not enforced" : ""));
+                    exit = badPin ? 3 : 0; // with a broken pin, a handshake that succeeds is a failure
                 }
             }
             catch (Exception e)

@@ -1,5 +1,6 @@
 // One short test a command-line switch, each running the built exe under Mono as a user would.
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -61,15 +62,30 @@ namespace DllFix.Tests
             Assert.Contains("cancelFlag=True stoppedEarly=True", o);
         }
 
+        static void Openssl(string dir, string args)
+        {
+            Process.Start(new ProcessStartInfo("openssl", args) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardError = true }).WaitForExit();
+        }
+
         [Fact]
         public void TlsProbe_RefusesUnpinnedServer_AndBadPinFailsAsExpected()
         {
             string dir = Exe.TempDir("DllSmithTls");
-            Process.Start(new ProcessStartInfo("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout k.pem -out c.pem -days 2 -subj /CN=dllsmith.test -addext subjectAltName=DNS:dllsmith.test")
-                { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardError = true }).WaitForExit();
-            int port = Exe.FreePort();
+            Openssl(dir, "req -x509 -newkey rsa:2048 -nodes -keyout k.pem -out c.pem -days 2 -subj /CN=dllsmith.test -addext subjectAltName=DNS:dllsmith.test");
+            // A forged chain: its top certificate carries the pinned root's key but was signed by another one.
+            File.WriteAllText(Path.Combine(dir, "pin.cnf"), "asn1=SEQUENCE:k\n[k]\nn=INTEGER:0x" + BitConverter.ToString(Convert.FromBase64String(TlsPin.RootModulusB64)).Replace("-", "") + "\ne=INTEGER:65537\n");
+            File.WriteAllText(Path.Combine(dir, "ca.ext"), "basicConstraints=critical,CA:TRUE\n");
+            File.WriteAllText(Path.Combine(dir, "leaf.ext"), "subjectAltName=DNS:dllsmith.test\nauthorityKeyIdentifier=none\n");
+            foreach (string step in new[] { "asn1parse -genconf pin.cnf -out pin.der -noout", "rsa -RSAPublicKey_in -inform DER -in pin.der -pubout -out pin.pem",
+                "req -x509 -newkey rsa:2048 -nodes -keyout a.key -out ca.pem -days 2 -subj /CN=Root", "x509 -new -force_pubkey pin.pem -key a.key -subj /CN=Root -days 2 -extfile ca.ext -out root.pem",
+                "req -newkey rsa:2048 -nodes -keyout l.key -subj /CN=dllsmith.test -out l.csr", "x509 -req -in l.csr -CA ca.pem -CAkey a.key -set_serial 2 -days 2 -extfile leaf.ext -out leaf.pem" })
+                Openssl(dir, step);
+            int port = Exe.FreePort(), forgedPort = Exe.FreePort();
             using (Process server = Process.Start(new ProcessStartInfo("openssl", "s_server -quiet -www -accept " + port + " -cert c.pem -key k.pem")
                 { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+            using (Process forged = Process.Start(new ProcessStartInfo("openssl", "s_server -quiet -www -accept " + forgedPort + " -cert leaf.pem -key l.key -cert_chain root.pem")
+                { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+            using (var plain = new FileServer(new Dictionary<string, byte[]> { { "", new byte[] { 65 } } }))
             {
                 Thread.Sleep(1000);
                 try
@@ -80,8 +96,13 @@ namespace DllFix.Tests
                     Assert.Contains("result : HANDSHAKE FAILED", o);
                     Assert.Equal(0, Exe.Run(out o, "--tls-probe", url, "--badpin"));
                     Assert.Contains("pin    : BROKEN(=expected fail)", o);
+                    Assert.Equal(3, Exe.Run(out o, "--tls-probe", "https://dllsmith.test:" + forgedPort + "/"));
+                    Assert.Contains("result : HANDSHAKE FAILED", o);
+                    // Plain http enforces no pin, so a broken one can't be shown to fail there.
+                    Assert.Equal(3, Exe.Run(out o, "--tls-probe", plain.Root, "--badpin"));
+                    Assert.Contains("result : HANDSHAKE OK - the broken pin was not enforced", o);
                 }
-                finally { server.Kill(); }
+                finally { server.Kill(); forged.Kill(); }
             }
         }
 
