@@ -318,14 +318,15 @@ namespace DllFix.Ui
         static IEnumerable<string> SafeDirs(string dir) { try { return Directory.GetDirectories(dir); } catch { return new string[0]; } }
 
         /// <summary>
-        /// Empties the tree through the guarded DeleteTreeContent, then tries a recursive delete of
-        /// the folder itself; a failed delete is ignored, and only the bytes counted by
-        /// DeleteTreeContent are returned.
+        /// Empties the tree through the guarded DeleteTreeContent, then deletes the folder itself
+        /// only if that left it empty, so a stop request or a refused subfolder keeps what
+        /// remains; a failed delete is ignored, and only the bytes counted by DeleteTreeContent
+        /// are returned.
         /// </summary>
         static long DeleteTree(string dir, Action<string> log, Action<int> onFiles)
         {
             long freed = DeleteTreeContent(dir, log, onFiles);
-            try { Directory.Delete(dir, true); } catch { }
+            try { Directory.Delete(dir, false); } catch { }
             return freed;
         }
 
@@ -554,13 +555,14 @@ namespace DllFix.Ui
             using (Process p = Process.Start(psi))
             {
                 // never block here; a stalled pipe would freeze the UI calling this
-                new System.Threading.Thread(() =>
+                var reader = new System.Threading.Thread(() =>
                 {
                     // Standard output is read on a background thread, so this loop can keep
                     // polling while robocopy writes.
-                    try { string line; while ((line = p.StandardOutput.ReadLine()) != null) sb.AppendLine(line); }
+                    try { string line; while ((line = p.StandardOutput.ReadLine()) != null) lock (sb) sb.AppendLine(line); }
                     catch { }
-                }) { IsBackground = true }.Start();
+                }) { IsBackground = true };
+                reader.Start();
                 // total is floored at 1 so a zero size, as in the rollback call, cannot divide by
                 // zero; with from and to both 0 the reported value stays 0.
                 long total = totalBytes > 0 ? totalBytes : 1;
@@ -577,12 +579,14 @@ namespace DllFix.Ui
                     if (progress != null) progress(pct, "复制中 " + FormatSize(done) + " / " + FormatSize(totalBytes));
                     System.Threading.Thread.Sleep(600);
                 }
-                // The wait after exit or kill is bounded at 8 seconds, and errors are ignored.
+                // The waits after exit or kill, for robocopy and then for the rest of its output,
+                // are bounded at 8 seconds each, and errors are ignored.
                 try { p.WaitForExit(8000); } catch { }
+                reader.Join(8000);
             }
             // The final value is reported even after a cancel.
             if (progress != null) progress(to, "复制完成");
-            return sb.ToString();
+            lock (sb) return sb.ToString();
         }
 
         /// <summary>
@@ -681,9 +685,15 @@ namespace DllFix.Ui
         // ---- recycle bin (WinNT) ----
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         struct SHQUERYRBINFO { public int cbSize; public long i64Size; public long i64NumItems; }
+        // shellapi.h packs the structure to 1 byte in 32-bit builds: 20 bytes there, 24 in 64-bit
+        // ones.
+        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        struct SHQUERYRBINFO32 { public int cbSize; public long i64Size; public long i64NumItems; }
 
         [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
         static extern int SHQueryRecycleBin(string pszRootPath, ref SHQUERYRBINFO pSHQueryRBInfo);
+        [DllImport("shell32.dll", CharSet = CharSet.Unicode, EntryPoint = "SHQueryRecycleBin")]
+        static extern int SHQueryRecycleBin32(string pszRootPath, ref SHQUERYRBINFO32 pSHQueryRBInfo);
 
         [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
         static extern int SHEmptyRecycleBin(IntPtr hwnd, string pszRootPath, uint dwFlags);
@@ -693,6 +703,12 @@ namespace DllFix.Ui
         {
             try
             {
+                if (IntPtr.Size == 4)
+                {
+                    SHQUERYRBINFO32 info32 = new SHQUERYRBINFO32();
+                    info32.cbSize = Marshal.SizeOf(typeof(SHQUERYRBINFO32));
+                    return SHQueryRecycleBin32(root, ref info32) == 0 ? info32.i64Size : 0;
+                }
                 SHQUERYRBINFO info = new SHQUERYRBINFO();
                 // cbSize must hold the marshalled size of the structure before the call.
                 info.cbSize = Marshal.SizeOf(typeof(SHQUERYRBINFO));

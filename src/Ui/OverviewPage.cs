@@ -616,7 +616,9 @@ namespace DllFix.Ui
         /// </summary>
         private void RunCheck(Section s)
         {
-            s.Busy = true;
+            // Claimed under a lock, so a second click or check-all never scans a section twice at
+            // once.
+            lock (s) { if (s.Busy) return; s.Busy = true; }
             // Posted rather than waited on, so the scan can start before the card shows its
             // checking state.
             Dispatcher.BeginInvoke(new Action(delegate
