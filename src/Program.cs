@@ -1293,15 +1293,11 @@ namespace DllFix
                 {
                     try
                     {
-                        // A redirect is refused, as in ApiClient, so it can't lead past
-                        // IsFetchableUrl.
-                        var rq = (HttpWebRequest)WebRequest.Create(url); rq.UserAgent = "telriRel-Rebuild/1.0"; rq.AllowAutoRedirect = false;
-                        using (var resp = (HttpWebResponse)rq.GetResponse())
+                        // No redirect is followed, so none can lead past IsFetchableUrl.
+                        var rq = (HttpWebRequest)WebRequest.Create(url); rq.UserAgent = "telriRel-Rebuild/1.0";
+                        using (var resp = ApiClient.GetResponseNoRedirect(rq))
                         using (var fs = File.Create(tmp))
-                        {
-                            if ((int)resp.StatusCode >= 300) throw new WebException("redirect refused: HTTP " + (int)resp.StatusCode);
                             resp.GetResponseStream().CopyTo(fs);
-                        }
                         used = url; break;
                     }
                     catch (Exception e) { last = e; sb.AppendLine("fail    : " + url + " | " + e.Message); }

@@ -151,13 +151,9 @@ namespace DllFix.Core
                 r.ReadWriteTimeout = timeoutMs;
                 r.UserAgent = "DllSmith/1.4.1";
                 r.Proxy = null;  // system proxy can hang on some networks
-                r.AllowAutoRedirect = false;   // a redirect could lead past IsFetchableUrl
-                using (HttpWebResponse resp = (HttpWebResponse)r.GetResponse())
-                {
-                    if ((int)resp.StatusCode >= 300) throw new WebException("redirect refused: HTTP " + (int)resp.StatusCode);
-                    using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
-                        return sr.ReadToEnd();
-                }
+                using (HttpWebResponse resp = GetResponseNoRedirect(r))
+                using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
+                    return sr.ReadToEnd();
             }
             catch (Exception e)
             {
@@ -181,10 +177,8 @@ namespace DllFix.Core
                 r.ReadWriteTimeout = timeoutMs;
                 r.UserAgent = "DllSmith/1.4.1";
                 r.Proxy = null;
-                r.AllowAutoRedirect = false;   // a redirect could lead past IsFetchableUrl
-                using (HttpWebResponse resp = (HttpWebResponse)r.GetResponse())
+                using (HttpWebResponse resp = GetResponseNoRedirect(r))
                 {
-                    if ((int)resp.StatusCode >= 300) throw new WebException("redirect refused: HTTP " + (int)resp.StatusCode);
                     // Copies each header. Null keys are skipped, and an exception on one header is
                     // swallowed so it cannot lose the body.
                     foreach (string k in resp.Headers.AllKeys)
@@ -198,6 +192,19 @@ namespace DllFix.Core
                 Log.Info("GET(header) failed: " + SafeUrl(url) + " | " + e.Message);
                 return String.Empty;
             }
+        }
+
+        /// <summary>
+        /// Sends the request without following redirects, which could lead past IsFetchableUrl; a
+        /// redirect answer throws WebException, as an HTTP error status does.
+        /// </summary>
+        public static HttpWebResponse GetResponseNoRedirect(HttpWebRequest r)
+        {
+            r.AllowAutoRedirect = false;
+            HttpWebResponse resp = (HttpWebResponse)r.GetResponse();
+            if ((int)resp.StatusCode < 300) return resp;
+            resp.Close();
+            throw new WebException("redirect refused: HTTP " + (int)resp.StatusCode);
         }
 
         /// <summary>

@@ -120,12 +120,10 @@ namespace DllFix.Core
             r.Timeout = 15000;
             r.ReadWriteTimeout = 60000;
             r.Proxy = null;
-            r.AllowAutoRedirect = false;   // a redirect could lead past ApiClient.IsFetchableUrl
-            using (var resp = (HttpWebResponse)r.GetResponse())
+            using (var resp = ApiClient.GetResponseNoRedirect(r))
             using (Stream input = resp.GetResponseStream())
             using (FileStream output = File.Create(dest))
             {
-                if ((int)resp.StatusCode >= 300) throw new WebException("redirect refused: HTTP " + (int)resp.StatusCode);
                 long total = resp.ContentLength, got = 0;
                 int read, shown = -1;
                 byte[] buf = new byte[64 * 1024];
