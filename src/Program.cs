@@ -66,7 +66,7 @@ namespace DllFix
                     Log.Error("selfcheck refused: another selfcheck instance is running", null);
                     // Exit code 3 tells a calling script that another self-check held the mutex
                     // and nothing was run.
-                    return 3;
+                    return (int)ExitCode.SelfCheckBusy;
                 }
             }
             else
@@ -1188,7 +1188,7 @@ namespace DllFix
                 var req = (HttpWebRequest)WebRequest.Create(url);
                 // Proxy set to null connects directly, so the handshake seen is with the target
                 // host.
-                req.Timeout = 8000; req.UserAgent = "DllSmith/1.4.1"; req.Proxy = null;
+                req.Timeout = 8000; req.UserAgent = "DllSmith/" + AppInfo.Version; req.Proxy = null;
                 using (var resp = (HttpWebResponse)req.GetResponse())
                 using (var sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
                 {

@@ -113,14 +113,14 @@ namespace DllFix.Core
             // The form carries only the 16-character salted id (Salted(false)), the version string
             // and anon=1. Each value is escaped so it can't break the form encoding.
             string form = "machine=" + Uri.EscapeDataString(InstallId.Salted(false))
-                + "&version=" + Uri.EscapeDataString("1.4.1") + "&anon=1";
+                + "&version=" + Uri.EscapeDataString(AppInfo.Version) + "&anon=1";
             byte[] data = Encoding.UTF8.GetBytes(form);
             HttpWebRequest r = (HttpWebRequest)WebRequest.Create(server + "/api/v1/ping");
             r.Method = "POST";
             r.ContentType = "application/x-www-form-urlencoded";
             r.Timeout = MetaTimeoutMs;
             r.ReadWriteTimeout = MetaTimeoutMs;
-            r.UserAgent = "DllSmith/1.4.1";
+            r.UserAgent = "DllSmith/" + AppInfo.Version;
             r.ContentLength = data.Length;
             // Bypasses the system proxy, as GetRaw does.
             r.Proxy = null;
@@ -149,7 +149,7 @@ namespace DllFix.Core
                 r.Method = "GET";
                 r.Timeout = timeoutMs;
                 r.ReadWriteTimeout = timeoutMs;
-                r.UserAgent = "DllSmith/1.4.1";
+                r.UserAgent = "DllSmith/" + AppInfo.Version;
                 r.Proxy = null;  // system proxy can hang on some networks
                 using (HttpWebResponse resp = GetResponseNoRedirect(r))
                 using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
@@ -175,7 +175,7 @@ namespace DllFix.Core
                 r.Method = "GET";
                 r.Timeout = timeoutMs;
                 r.ReadWriteTimeout = timeoutMs;
-                r.UserAgent = "DllSmith/1.4.1";
+                r.UserAgent = "DllSmith/" + AppInfo.Version;
                 r.Proxy = null;
                 using (HttpWebResponse resp = GetResponseNoRedirect(r))
                 {
@@ -285,7 +285,7 @@ namespace DllFix.Core
                 r.ContentType = "text/plain";
                 // 20 seconds, longer than the metadata timeout used by GetRaw.
                 r.Timeout = 20000;
-                r.UserAgent = "DllSmith/1.4.1";
+                r.UserAgent = "DllSmith/" + AppInfo.Version;
                 byte[] data = Encoding.UTF8.GetBytes(Encrypt(plainJson));
                 r.ContentLength = data.Length;
                 using (Stream s = r.GetRequestStream()) s.Write(data,0,data.Length);

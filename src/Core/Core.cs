@@ -152,7 +152,7 @@ namespace DllFix.Core
             // to the file of its start day.
             _file = Path.Combine(Paths.LogDir, "rebuild-" + DateTime.Now.ToString("yyyyMMdd") + ".log");
             Info("==================================================");
-            Info("telriRel DLL Fixer Rebuild start, version 1.4.1");
+            Info("telriRel DLL Fixer Rebuild start, version " + AppInfo.Version);
             Info("base=" + Paths.BaseDir);
             Info("os=" + Environment.OSVersion + " 64bit=" + Environment.Is64BitOperatingSystem + " elevated=" + SystemProbe.IsElevated);
         }

@@ -116,7 +116,7 @@ namespace DllFix.Core
         void Fetch(CatalogItem it, string url, string dest)
         {
             var r = (HttpWebRequest)WebRequest.Create(url);
-            r.UserAgent = "DllSmith/1.4.1";
+            r.UserAgent = "DllSmith/" + AppInfo.Version;
             r.Timeout = 15000;
             r.ReadWriteTimeout = 60000;
             r.Proxy = null;

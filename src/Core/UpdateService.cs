@@ -166,7 +166,7 @@ namespace DllFix.Core
                 // file. Repeated downloads of the same version therefore overwrite one another.
                 string tmp = TempPackagePath(info);
                 HttpWebRequest r = (HttpWebRequest)WebRequest.Create(info.Url);
-                r.UserAgent = "DllSmith/1.4.1";
+                r.UserAgent = "DllSmith/" + AppInfo.Version;
                 r.Timeout = 15000;
                 r.ReadWriteTimeout = 60000;
                 r.AllowAutoRedirect = false;   // a redirect must not downgrade to http
