@@ -205,21 +205,21 @@ namespace DllFix
                 int before = Directory.GetFiles(root, "*", SearchOption.AllDirectories).Length;
                 // Files starts at the measured count and Selected is true so CleanCaches includes
                 // this single entry.
-                var sbToken = new CleanItem { Name = "娌欑洅鍙栨秷娴嬭瘯", Path = root, Files = before, Selected = true };
+                var testItem = new CleanItem { Name = "娌欑洅鍙栨秷娴嬭瘯", Path = root, Files = before, Selected = true };
                 // The flag is shared static state, so it is cleared first; a stale true left
                 // behind would stop the clean at once.
                 CleanEngine.CancelRequested = false;
                 // The worker sets the flag after 120 ms while CleanCaches runs synchronously on
                 // this thread.
-                var tcd = new System.Threading.Thread(delegate()
+                var canceller = new System.Threading.Thread(delegate()
                 {
                     System.Threading.Thread.Sleep(120);
                     CleanEngine.CancelRequested = true;
                 });
                 // A background thread cannot keep the process alive if the clean returns before it
                 // fires.
-                tcd.IsBackground = true; tcd.Start();
-                var bag = new System.Collections.Generic.List<CleanItem>(); bag.Add(sbToken);
+                canceller.IsBackground = true; canceller.Start();
+                var bag = new System.Collections.Generic.List<CleanItem>(); bag.Add(testItem);
                 long freed = CleanEngine.CleanCaches(bag, null, null);
                 // The flag is read before it is reset so the report shows whether the worker had
                 // fired.
@@ -261,7 +261,7 @@ namespace DllFix
         private static int PreviewUpdate()
         {
             // 更新弹窗干跑：用假的更新记录显示 UpdateDialog。
-            var upp = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+            var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
             // A fixed record built in code fills the dialog, so nothing is downloaded or
             // verified here.
             var dlg = new DllFix.Ui.UpdateDialog(new DllFix.Core.UpdateInfo
@@ -278,7 +278,7 @@ namespace DllFix
             dlg.Show();
             // Run blocks until something calls Shutdown, and its result becomes the process
             // exit code.
-            return upp.Run(dlg);
+            return app.Run(dlg);
         }
 
         // The window path, kept out of Main for the same reason.
@@ -373,7 +373,7 @@ namespace DllFix
         }
 
         // Label for an entry without a usable FILEPATH: file name, display name, or download name.
-        private static string noPathLabel(Dictionary<string, object> d)
+        private static string NoPathLabel(Dictionary<string, object> d)
         {
             // Tries the file name, then the display name marked "(no FILEPATH)", then the last
             // segment of the download URL.
@@ -424,7 +424,7 @@ namespace DllFix
                                 nopath++;
                                 // Both sample lists keep at most 30 labels, while the counters
                                 // keep growing.
-                                if (nopathList.Count < 30) nopathList.Add(noPathLabel(d));
+                                if (nopathList.Count < 30) nopathList.Add(NoPathLabel(d));
                                 continue;
                             }
                             // use the same definition as PathGuard (Path.GetExtension, ignores trailing

@@ -328,10 +328,10 @@ namespace DllFix.Core
             var signedDirs = new List<string>();
             if (actual > 0)
             {
-                foreach (string raw2 in lines.Split('\n'))
+                foreach (string rawLine in lines.Split('\n'))
                 {
                     // Stripping the trailing carriage return lets CRLF text parse the same as LF.
-                    string ln = raw2.TrimEnd('\r');
+                    string ln = rawLine.TrimEnd('\r');
                     if (ln.Trim().Length == 0) continue;
                     string[] parts = ln.Split(new char[] { '|' });
                     // A line such as f|path| splits into three parts with an empty hash and is
@@ -342,18 +342,18 @@ namespace DllFix.Core
                         t.Reason = "清单行格式不合法（应为 f|path|sha256）：" + Trim(ln);
                         return t;
                     }
-                    string kind = parts[0].Trim();
+                    string id = parts[0].Trim();
                     string path = parts[1].Trim();
                     string sha  = parts[2].Trim().ToLowerInvariant();
-                    if (kind.Length == 0) continue; // 空行退化
+                    if (id.Length == 0) continue; // 空行退化
                     // An empty hash is allowed; a non-empty one must pass LooksLikeSha256.
                     if (sha.Length > 0 && !Hashes.LooksLikeSha256(sha))
                     {
                         t.State = CatalogTrustState.ReadOnly;
-                        t.Reason = "清单里的 sha256 不合法：" + kind;
+                        t.Reason = "清单里的 sha256 不合法：" + id;
                         return t;
                     }
-                    string canonicalKey = CatalogTrust.ComposeKey(kind, path);
+                    string canonicalKey = CatalogTrust.ComposeKey(id, path);
                     t.SignedKeys.Add(canonicalKey);
                     // A repeated key overwrites the earlier hash in ShaByKey, while HashedEntries
                     // counts each hashed line.

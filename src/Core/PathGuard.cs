@@ -234,14 +234,14 @@ namespace DllFix.Core
                 // too. This runs after the cheaper string checks.
                 if (HasReparseInChain(p, true)) return "目标路径上存在目录联接/符号链接，拒绝写入（可能被重定向到系统外）";
                 // Under Program Files / AppData the target directory must be registered.
-                bool inUpcased = (!string.IsNullOrEmpty(pf) && IsUnder(p, pf, false)) ||
+                bool needsRegistration = (!string.IsNullOrEmpty(pf) && IsUnder(p, pf, false)) ||
                     (!string.IsNullOrEmpty(pf86) && IsUnder(p, pf86, false)) ||
                     (!string.IsNullOrEmpty(localApp) && IsUnder(p, localApp, false)) ||
                     (!string.IsNullOrEmpty(roamApp) && IsUnder(p, roamApp, false));
                 // System folders need no registration. Targets under Program Files or AppData need
                 // their containing folder, or one of its ancestors, to be registered. For example,
                 // registering C:\Program Files\App allows C:\Program Files\App\bin\x.dll.
-                if (inUpcased)
+                if (needsRegistration)
                 {
                     string dir = TrimEnd(Path.GetDirectoryName(p));
                     if (!IsRegisteredDir(dir)) return "目标目录未登记（Program Files / AppData 下只允许签名清单登记过的目录）：" + dir;

@@ -132,8 +132,8 @@ namespace DllFix.Core
                 if (Matches(mod, ExpectedRootB64)) return true;
                 // Extra pins are base64 moduli like the root pin. The array is empty as declared,
                 // so this loop only matters if entries are added to it.
-                foreach (var hexPin in ExtraLeafModulusB64)
-                    if (Matches(mod, hexPin)) return true;
+                foreach (var leafPin in ExtraLeafModulusB64)
+                    if (Matches(mod, leafPin)) return true;
 
                 // Path B — the chain's last element modulus must equal the pinned
                 // root, then the leaf is rebuilt against that root explicitly.

@@ -482,10 +482,10 @@ namespace DllFix.Ui
             try
             {
                 // same-volume targets would not free any space
-                string srcRoot = Path.GetPathRoot(Path.GetFullPath(targetRoot));
-                string curRoot = Path.GetPathRoot(Path.GetFullPath(src));
-                if (string.Equals(srcRoot, curRoot, StringComparison.OrdinalIgnoreCase)) return "目标目录不能在同一磁盘";
-                DriveInfo di = new DriveInfo(srcRoot);
+                string targetDrive = Path.GetPathRoot(Path.GetFullPath(targetRoot));
+                string srcDrive = Path.GetPathRoot(Path.GetFullPath(src));
+                if (string.Equals(targetDrive, srcDrive, StringComparison.OrdinalIgnoreCase)) return "目标目录不能在同一磁盘";
+                DriveInfo di = new DriveInfo(targetDrive);
                 if (!di.IsReady) return "目标磁盘不可用";
                 // Needs the folder size plus 200 MB of headroom, so a 3 GB folder needs about 3.2
                 // GB free on the target.

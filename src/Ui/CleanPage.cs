@@ -57,7 +57,7 @@ namespace DllFix.Ui
         /// is true, so two background runs never overlap.
         /// </summary>
         private bool _busy;
-        private long freeBeforeAction;          // 清理前 C 盘可用，用于展示实际释放
+        private long _freeBeforeAction;         // 清理前 C 盘可用，用于展示实际释放
         private int _mode;                       // 0 缓存清理 / 1 大文件夹迁移
         private StackPanel _targetBox;
         private TextBlock _placeholder;          // 未检查时的空态提示，检查后隐藏
@@ -133,13 +133,13 @@ namespace DllFix.Ui
 
             // 页头
             var head = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(2, 0, 0, 16) };
-            var head1 = new Border { Width = 42, Height = 42, CornerRadius = new CornerRadius(12), Background = Theme.PrimarySoft };
+            var icon = new Border { Width = 42, Height = 42, CornerRadius = new CornerRadius(12), Background = Theme.PrimarySoft };
             // Icon glyph drawn with the Segoe MDL2 Assets symbol font.
-            head1.Child = new TextBlock { Text = "\uEDA2", FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 19, Foreground = System.Windows.Media.Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+            icon.Child = new TextBlock { Text = "\uEDA2", FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 19, Foreground = System.Windows.Media.Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
             var stack = new StackPanel { Margin = new Thickness(14, 0, 0, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center };
             stack.Children.Add(new TextBlock { Text = "C 盘清理", FontSize = 21, FontWeight = System.Windows.FontWeights.SemiBold, Foreground = Theme.TextStrong });
             stack.Children.Add(new TextBlock { Text = "清理系统缓存 / 迁移大文件夹并建立目录联接，不改分区也能腾出空间。", FontSize = 12.5, Margin = new Thickness(0, 6, 0, 0), Foreground = Theme.TextMuted });
-            head.Children.Add(head1); head.Children.Add(stack);
+            head.Children.Add(icon); head.Children.Add(stack);
             g.Children.Add(head);
 
             // 统计卡
@@ -564,7 +564,7 @@ namespace DllFix.Ui
                 CleanEngine.CancelRequested = false;
                 // Free space is sampled before cleaning, so the real change can be shown next to
                 // the engine's own count.
-                freeBeforeAction = CleanEngine.DiskFree();
+                _freeBeforeAction = CleanEngine.DiskFree();
                 EnterBusy(true);
                 Report("正在清理…", 0, true);
                 new System.Threading.Thread(() =>
@@ -595,7 +595,7 @@ namespace DllFix.Ui
                         // The measured change in free space. For example, 10.0 GB before and 12.5
                         // GB after gives +2.5 GB. A negative result, e.g. when other writes used
                         // space in the meantime, is shown as +0.
-                        long delta = freeAfter - freeBeforeAction;
+                        long delta = freeAfter - _freeBeforeAction;
                         Report("清理完成，释放 " + CleanEngine.FormatSize(freedFinal), 0, false);
                         // A count of zero or less takes the nothing-freed dialog instead of the
                         // summary with sizes.
@@ -607,7 +607,7 @@ namespace DllFix.Ui
                         {
                             Dlg.Info("清理完成", string.Format("统计释放：{0}\nC 盘可用：{1} → {2}（实际 +{3}）\n\n详情见日志面板。",
                                 CleanEngine.FormatSize(freedFinal),
-                                CleanEngine.FormatSize(freeBeforeAction),
+                                CleanEngine.FormatSize(_freeBeforeAction),
                                 CleanEngine.FormatSize(freeAfter),
                                 CleanEngine.FormatSize(delta < 0 ? 0 : delta)));
                         }

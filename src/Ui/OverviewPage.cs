@@ -566,22 +566,22 @@ namespace DllFix.Ui
             _busyAll = true;
             _all.IsEnabled = false;
             // Snapshot of the section list for the worker thread.
-            List<Section> idxs = new List<Section>(_sections);
+            List<Section> sections = new List<Section>(_sections);
             new System.Threading.Thread(delegate ()
             {
-                for (int i = 0; i < idxs.Count; i++)
+                for (int i = 0; i < sections.Count; i++)
                 {
-                    Section s = idxs[i];
-                    Report(string.Format("正在检查 {0}/{1}：{2}", i + 1, idxs.Count, s.Title), 0, true);
+                    Section s = sections[i];
+                    Report(string.Format("正在检查 {0}/{1}：{2}", i + 1, sections.Count, s.Title), 0, true);
                     // The percent is the share of sections finished. With five sections, the third
                     // shows 40 before its check and 60 after.
-                    SetProgress(true, (int)(i * 100.0 / idxs.Count),
-                        string.Format("正在检查：{0}（{1}/{2}）", s.Title, i + 1, idxs.Count));
+                    SetProgress(true, (int)(i * 100.0 / sections.Count),
+                        string.Format("正在检查：{0}（{1}/{2}）", s.Title, i + 1, sections.Count));
                     // Called directly on this thread, so sections run one after another rather
                     // than in parallel.
                     RunCheck(s);
-                    SetProgress(true, (int)((i + 1) * 100.0 / idxs.Count),
-                        string.Format("已完成：{0}（{1}/{2}）", s.Title, i + 1, idxs.Count));
+                    SetProgress(true, (int)((i + 1) * 100.0 / sections.Count),
+                        string.Format("已完成：{0}（{1}/{2}）", s.Title, i + 1, sections.Count));
                 }
                 // Posted after every section's own completion callback at the same priority, so
                 // those callbacks still see _busyAll true and leave the bar up. This callback then

@@ -618,11 +618,11 @@ namespace DllFix.Ui
             head.ColumnDefinitions.Add(new ColumnDefinition());
             head.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             var title = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-            var btxt = new TextBlock { Text = "\uE756", FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 12,
+            var icon = new TextBlock { Text = "\uE756", FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 12,
                 Foreground = new SolidColorBrush(Color.FromRgb(143, 180, 232)), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
-            var tt = new TextBlock { Text = "执行日志", FontSize = 12.5, Foreground = new SolidColorBrush(Color.FromRgb(201, 216, 234)), VerticalAlignment = VerticalAlignment.Center };
-            title.Children.Add(btxt);
-            title.Children.Add(tt);
+            var caption = new TextBlock { Text = "执行日志", FontSize = 12.5, Foreground = new SolidColorBrush(Color.FromRgb(201, 216, 234)), VerticalAlignment = VerticalAlignment.Center };
+            title.Children.Add(icon);
+            title.Children.Add(caption);
             head.Children.Add(title);
             // last-line preview
             _logLast.Text = ""; _logLast.FontFamily = new FontFamily("Consolas"); _logLast.FontSize = 11.5;
