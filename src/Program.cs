@@ -211,15 +211,15 @@ namespace DllFix
                 CleanEngine.CancelRequested = false;
                 // The worker sets the flag after 120 ms while CleanCaches runs synchronously on
                 // this thread.
-                var canceller = new System.Threading.Thread(delegate()
+                var canceller = new Thread(delegate()
                 {
-                    System.Threading.Thread.Sleep(120);
+                    Thread.Sleep(120);
                     CleanEngine.CancelRequested = true;
                 });
                 // A background thread cannot keep the process alive if the clean returns before it
                 // fires.
                 canceller.IsBackground = true; canceller.Start();
-                var bag = new System.Collections.Generic.List<CleanItem>(); bag.Add(testItem);
+                var bag = new List<CleanItem>(); bag.Add(testItem);
                 long freed = CleanEngine.CleanCaches(bag, null, null);
                 // The flag is read before it is reset so the report shows whether the worker had
                 // fired.
@@ -264,7 +264,7 @@ namespace DllFix
             var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
             // A fixed record built in code fills the dialog, so nothing is downloaded or
             // verified here.
-            var dlg = new DllFix.Ui.UpdateDialog(new DllFix.Core.UpdateInfo
+            var dlg = new UpdateDialog(new UpdateInfo
             {
                 HasUpdate = true,
                 Version = "1.4.0",
@@ -322,7 +322,7 @@ namespace DllFix
             {
                 // Keys are file names without extension taken from every subfolder, so the same
                 // name in two subfolders is listed and checked twice.
-                var keys = new System.Collections.Generic.List<string>();
+                var keys = new List<string>();
                 if (Directory.Exists(Paths.JsonDir))
                 {
                     foreach (string f in Directory.GetFiles(Paths.JsonDir, "*.json", SearchOption.AllDirectories))
@@ -1053,13 +1053,13 @@ namespace DllFix
             var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
             var win = new MainWindow();
             // Measuring happens on a worker thread while the UI thread runs the window as usual.
-            var th = new System.Threading.Thread(delegate()
+            var th = new Thread(delegate()
             {
-                System.Threading.Thread.Sleep(2500); // let UI settle
-                var p = System.Diagnostics.Process.GetCurrentProcess();
+                Thread.Sleep(2500); // let UI settle
+                var p = Process.GetCurrentProcess();
                 TimeSpan c0 = p.TotalProcessorTime;
                 var sw = Stopwatch.StartNew();
-                System.Threading.Thread.Sleep(seconds * 1000);
+                Thread.Sleep(seconds * 1000);
                 sw.Stop();
                 p.Refresh();
                 // CPU percent is process CPU time over wall time; for example 1,500 ms of CPU in
@@ -1131,7 +1131,7 @@ namespace DllFix
                 CatalogCache.PrefetchAsync(new[] { catalogKey });
                 // Polls up to 24 times at 500 ms, about 12 seconds, then goes on whether or not
                 // the cache was filled.
-                for (int i = 0; i < 24 && CatalogCache.Get(catalogKey) == null; i++) System.Threading.Thread.Sleep(500);
+                for (int i = 0; i < 24 && CatalogCache.Get(catalogKey) == null; i++) Thread.Sleep(500);
                 var items = Catalog.LoadByKey(catalogKey);
                 if (string.Equals(tamper, "path", StringComparison.OrdinalIgnoreCase) && items.Count > 0)
                 {
@@ -1180,7 +1180,7 @@ namespace DllFix
             var sb = new StringBuilder();
             int exit = 2;
             // The override is set before any request so this probe's handshake runs with it.
-            if (badPin) DllFix.Core.TlsPin.SelfTestPinOverride = System.Convert.ToBase64String(new byte[384]);
+            if (badPin) TlsPin.SelfTestPinOverride = Convert.ToBase64String(new byte[384]);
             try
             {
                 // Sets TLS 1.2 for the whole process, not only this request.
@@ -1249,7 +1249,7 @@ namespace DllFix
             var sb = new StringBuilder();
             var summary = new StringBuilder();
             int absent = 0, present = 0;
-            var byCat = new System.Collections.Generic.Dictionary<string, int[]>();
+            var byCat = new Dictionary<string, int[]>();
             foreach (var it in items)
             {
                 // Any state other than Absent counts as present.
@@ -1309,7 +1309,7 @@ namespace DllFix
 
                 // The decrypt line is added only when Normalize returns true; the header below is
                 // read either way.
-                if (DllFix.Core.Payload.Normalize(tmp)) sb.AppendLine("decrypt : ok (key=<PAYLOAD_KEY>, CBC, IV=鍓?6瀛楄妭)");
+                if (Payload.Normalize(tmp)) sb.AppendLine("decrypt : ok (key=<PAYLOAD_KEY>, CBC, IV=鍓?6瀛楄妭)");
 
                 var fi = new FileInfo(tmp);
                 sb.AppendLine("bytes   : " + fi.Length);

@@ -26,8 +26,8 @@ namespace DllFix.Core
         /// The set is built once, when the type is first used, from the array above. Lookups ignore
         /// case, so ".DLL" matches ".dll".
         /// </summary>
-        private static readonly System.Collections.Generic.HashSet<string> AllowedExtSet =
-            new System.Collections.Generic.HashSet<string>(AllowedExtensions, StringComparer.OrdinalIgnoreCase);
+        private static readonly HashSet<string> AllowedExtSet =
+            new HashSet<string>(AllowedExtensions, StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// The extension must include its leading dot, as Path.GetExtension returns it. "dll"

@@ -97,7 +97,7 @@ namespace DllFix.Core
             // multiple of 16. For example, 48 bytes passes, while 32 and 50 bytes are refused.
             if (fi.Length <= 32 || (fi.Length - 16) % 16 != 0)
             {
-                DllFix.Core.Log.Info("payload not decryptable (size " + fi.Length + "): " + Path.GetFileName(path));
+                Log.Info("payload not decryptable (size " + fi.Length + "): " + Path.GetFileName(path));
                 return PayloadResult.NotEncryptable;
             }
             // Writing to a side file leaves the original untouched until the decrypted output has
@@ -130,7 +130,7 @@ namespace DllFix.Core
                 if (!LooksPlain(tmp, targetPath))
                 {
                     try { File.Delete(tmp); } catch { }
-                    DllFix.Core.Log.Error("decrypt produced unknown format（已中止，未落盘）: " + Path.GetFileName(path) + " target=" + Path.GetFileName(targetPath ?? ""), null);
+                    Log.Error("decrypt produced unknown format（已中止，未落盘）: " + Path.GetFileName(path) + " target=" + Path.GetFileName(targetPath ?? ""), null);
                     return PayloadResult.UnknownFormat;
                 }
                 // An older .enc file is deleted first because File.Move fails when the destination
@@ -139,14 +139,14 @@ namespace DllFix.Core
                 if (File.Exists(backup)) File.Delete(backup);
                 File.Move(path, backup);
                 File.Move(tmp, path);
-                DllFix.Core.Log.Info("decrypted payload: " + Path.GetFileName(path));
+                Log.Info("decrypted payload: " + Path.GetFileName(path));
                 return PayloadResult.Decrypted;
             }
             catch (Exception ex)
             {
                 // Any exception, including one from the moves, ends as Failed after the .dec file
                 // is removed.
-                DllFix.Core.Log.Error("payload decrypt failed: " + Path.GetFileName(path), ex);
+                Log.Error("payload decrypt failed: " + Path.GetFileName(path), ex);
                 try { if (File.Exists(tmp)) File.Delete(tmp); } catch { }
                 return PayloadResult.Failed;
             }

@@ -221,10 +221,9 @@ namespace DllFix.Ui
                     int doneFiles = 0;
                     foreach (string root in (it.Path ?? "").Split(new[] { " ; " }, StringSplitOptions.RemoveEmptyEntries))
                     {
-                        string path = root;
                         try
                         {
-                            got += PurgePath(path, log, n =>
+                            got += PurgePath(root, log, n =>
                             {
                                 doneFiles += n;
                                 // Example: with 400 scanned files and 200 deleted, p = 5 + 90 *
@@ -398,7 +397,7 @@ namespace DllFix.Ui
             // remove empty dirs (deepest first), never the root itself
             for (int i = dirs.Count - 1; i >= 0; i--)
             {
-                if (string.Equals(dirs[i], dir, System.StringComparison.OrdinalIgnoreCase)) continue;
+                if (string.Equals(dirs[i], dir, StringComparison.OrdinalIgnoreCase)) continue;
                 // The non-recursive delete fails on any folder that still holds an entry, such as
                 // a file in use, and that failure is ignored.
                 try { Directory.Delete(dirs[i], false); } catch { }
@@ -508,7 +507,7 @@ namespace DllFix.Ui
                 if (Directory.Exists(src) && Directory.GetFileSystemEntries(src).Length > 0) return "源目录仍有残留文件，未创建联接";
                 // The returned text is used only as error detail; success is judged by the check
                 // below, which needs src to exist as a reparse point.
-                string junction = DllFix.Core.Junction.Create(src, dest);
+                string junction = Junction.Create(src, dest);
                 bool ok = Directory.Exists(src) && IsJunction(src);
                 if (!ok)
                 {
@@ -548,7 +547,7 @@ namespace DllFix.Ui
         static string RunRobocopy(string src, string dst, string args, long totalBytes, int from, int to, Action<int, string> progress)
         {
             ProcessStartInfo psi = new ProcessStartInfo(RobocopyExe());
-            psi.Arguments = DllFix.Core.ProcArgs.Quote(src) + " " + DllFix.Core.ProcArgs.Quote(dst) + " " + args;
+            psi.Arguments = ProcArgs.Quote(src) + " " + ProcArgs.Quote(dst) + " " + args;
             psi.UseShellExecute = false; psi.CreateNoWindow = true;
             psi.RedirectStandardOutput = true; psi.RedirectStandardError = true;
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
@@ -622,11 +621,11 @@ namespace DllFix.Ui
             // and a per-user temp folder outside it does not.
             if (it == null) return false;
             if (it.Name != null && it.Name.StartsWith("回收站", StringComparison.Ordinal)) return true;
-            string win = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows);
+            string win = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
             if (string.IsNullOrEmpty(win) || string.IsNullOrEmpty(it.Path)) return false;
             foreach (string p in it.Path.Split(new[] { " ; " }, StringSplitOptions.RemoveEmptyEntries))
             {
-                string np = DllFix.Core.PathGuard.Normalize(p);
+                string np = PathGuard.Normalize(p);
                 if (np.Length > 0 && np.StartsWith(win, StringComparison.OrdinalIgnoreCase)) return true;
             }
             return false;
@@ -641,11 +640,11 @@ namespace DllFix.Ui
         {
             try
             {
-                string self = System.Reflection.Assembly.GetEntryAssembly().Location;
+                string self = Assembly.GetEntryAssembly().Location;
                 Process.Start(new ProcessStartInfo(self) { UseShellExecute = true, Verb = "runas" });
-                System.Windows.Application.Current.Shutdown();
+                Application.Current.Shutdown();
             }
-            catch (Exception ex) { DllFix.Core.Log.Error("clean elevate failed", ex); Dlg.Error("提权失败", ex.Message); }
+            catch (Exception ex) { Log.Error("clean elevate failed", ex); Dlg.Error("提权失败", ex.Message); }
         }
 
         /// <summary>
@@ -668,7 +667,7 @@ namespace DllFix.Ui
         {
             try
             {
-                string dir = DllFix.Core.Paths.LogDir;
+                string dir = Paths.LogDir;
                 string file = Path.Combine(dir, "clean-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".json");
                 string line = "{\"type\":\"junction\",\"link\":\"" + Escape(src) + "\",\"target\":\"" + Escape(dst) + "\",\"time\":\"" + DateTime.Now.ToString("s") + "\"}";
                 File.AppendAllText(file, line + Environment.NewLine, System.Text.Encoding.UTF8);
@@ -726,7 +725,7 @@ namespace DllFix.Ui
         {
             // Errors are swallowed; CleanCaches learns the outcome only by querying bin size and
             // free space again.
-            try { SHEmptyRecycleBin(System.IntPtr.Zero, root, 0x0001 | 0x0002 | 0x0004); }
+            try { SHEmptyRecycleBin(IntPtr.Zero, root, 0x0001 | 0x0002 | 0x0004); }
             catch { }
         }
 

@@ -135,9 +135,9 @@ namespace DllFix.Ui
             var head = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(2, 0, 0, 16) };
             var icon = new Border { Width = 42, Height = 42, CornerRadius = new CornerRadius(12), Background = Theme.PrimarySoft };
             // Icon glyph drawn with the Segoe MDL2 Assets symbol font.
-            icon.Child = new TextBlock { Text = "\uEDA2", FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 19, Foreground = System.Windows.Media.Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-            var stack = new StackPanel { Margin = new Thickness(14, 0, 0, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center };
-            stack.Children.Add(new TextBlock { Text = "C 盘清理", FontSize = 21, FontWeight = System.Windows.FontWeights.SemiBold, Foreground = Theme.TextStrong });
+            icon.Child = new TextBlock { Text = "\uEDA2", FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 19, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+            var stack = new StackPanel { Margin = new Thickness(14, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+            stack.Children.Add(new TextBlock { Text = "C 盘清理", FontSize = 21, FontWeight = FontWeights.SemiBold, Foreground = Theme.TextStrong });
             stack.Children.Add(new TextBlock { Text = "清理系统缓存 / 迁移大文件夹并建立目录联接，不改分区也能腾出空间。", FontSize = 12.5, Margin = new Thickness(0, 6, 0, 0), Foreground = Theme.TextMuted });
             head.Children.Add(icon); head.Children.Add(stack);
             g.Children.Add(head);
@@ -177,20 +177,20 @@ namespace DllFix.Ui
             pillPanel.Children.Add(_btnCache); pillPanel.Children.Add(_btnFolder);
             modeBar.Children.Add(pillPanel);
 
-            var tgtWrap = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(14, 0, 0, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center };
-            _targetLabel.Text = "迁移到"; _targetLabel.FontSize = 12.5; _targetLabel.Foreground = Theme.TextMuted; _targetLabel.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+            var tgtWrap = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(14, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+            _targetLabel.Text = "迁移到"; _targetLabel.FontSize = 12.5; _targetLabel.Foreground = Theme.TextMuted; _targetLabel.VerticalAlignment = VerticalAlignment.Center;
             _target.Width = 230; _target.Height = 30; _target.FontSize = 12.5; _target.Padding = new Thickness(8, 0, 8, 0);
             // The target box starts with whatever CleanEngine suggests, and the user may edit it.
             // It is read only when a migration starts.
             _target.Text = CleanEngine.SuggestTarget();
-            _target.VerticalContentAlignment = System.Windows.VerticalAlignment.Center; _target.Margin = new Thickness(8, 0, 0, 0);
+            _target.VerticalContentAlignment = VerticalAlignment.Center; _target.Margin = new Thickness(8, 0, 0, 0);
             tgtWrap.Children.Add(_targetLabel); tgtWrap.Children.Add(_target);
             Grid.SetColumn(tgtWrap, 1);
             modeBar.Children.Add(tgtWrap);
             // Kept so SwitchMode can show the target field in folder mode only.
             _targetBox = tgtWrap;
 
-            var actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
+            var actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
             StyleBtn(_btnScan, "检查可用空间", false);
             StyleBtn(_btnAction, "立即清理", true);
             _btnScan.Click += delegate { BeginScan(); };
@@ -219,16 +219,16 @@ namespace DllFix.Ui
             barGrid.ColumnDefinitions.Add(new ColumnDefinition());
             barGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             _barText.Text = "准备中…"; _barText.FontSize = 12; _barText.Foreground = Theme.TextBody;
-            _barText.VerticalAlignment = System.Windows.VerticalAlignment.Center; _barText.Margin = new Thickness(0, 0, 12, 0);
+            _barText.VerticalAlignment = VerticalAlignment.Center; _barText.Margin = new Thickness(0, 0, 12, 0);
             barGrid.Children.Add(_barText);
             // The range is 0–100, the same scale as the percent values passed to Report.
             _bar.Height = 8; _bar.Minimum = 0; _bar.Maximum = 100; _bar.Value = 0;
             _bar.Foreground = Theme.Primary; _bar.Background = new SolidColorBrush(Color.FromRgb(230, 236, 246)); _bar.BorderThickness = new Thickness(0);
-            _bar.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+            _bar.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(_bar, 1);
             barGrid.Children.Add(_bar);
             _barPct.Text = "0%"; _barPct.FontSize = 12; _barPct.Foreground = Theme.Primary;
-            _barPct.VerticalAlignment = System.Windows.VerticalAlignment.Center; _barPct.Margin = new Thickness(12, 0, 0, 0);
+            _barPct.VerticalAlignment = VerticalAlignment.Center; _barPct.Margin = new Thickness(12, 0, 0, 0);
             Grid.SetColumn(_barPct, 2);
             barGrid.Children.Add(_barPct);
             _barHost.Child = barGrid;
@@ -237,9 +237,9 @@ namespace DllFix.Ui
 
             // 列表
             _list.ItemsSource = _items;
-            _list.BorderThickness = new Thickness(0); _list.Background = System.Windows.Media.Brushes.White;
+            _list.BorderThickness = new Thickness(0); _list.Background = Brushes.White;
             _list.Margin = new Thickness(0, 10, 0, 0);
-            _list.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch;
+            _list.HorizontalContentAlignment = HorizontalAlignment.Stretch;
             _list.ItemTemplate = BuildRow();
             _list.ItemContainerStyle = BuildRowStyle();
             // Keyed by the ScrollBar type, so the style applies to every scrollbar inside the list
@@ -272,14 +272,14 @@ namespace DllFix.Ui
             ll.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             ll.ColumnDefinitions.Add(new ColumnDefinition());
             ll.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            var lt = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            var lt = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
             var lIcon = new TextBlock { Text = "\uE756", FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 12, Foreground = new SolidColorBrush(Color.FromRgb(0x8F, 0xB4, 0xE8)), Margin = new Thickness(0, 0, 8, 0) };
             var lTitle = new TextBlock { Text = "执行日志", FontSize = 12.5, Foreground = new SolidColorBrush(Color.FromRgb(0xC9, 0xD8, 0xEA)) };
             lt.Children.Add(lIcon); lt.Children.Add(lTitle);
             ll.Children.Add(lt);
             _logLast.Text = ""; _logLast.FontFamily = new FontFamily("Consolas"); _logLast.FontSize = 11.5;
             _logLast.Foreground = new SolidColorBrush(Color.FromRgb(0x9F, 0xB3, 0xCB)); _logLast.Margin = new Thickness(14, 0, 8, 0);
-            _logLast.VerticalAlignment = System.Windows.VerticalAlignment.Center; _logLast.TextTrimming = TextTrimming.CharacterEllipsis;
+            _logLast.VerticalAlignment = VerticalAlignment.Center; _logLast.TextTrimming = TextTrimming.CharacterEllipsis;
             Grid.SetColumn(_logLast, 1);
             ll.Children.Add(_logLast);
             _logToggle.Content = "展开"; _logToggle.FontSize = 11.5; _logToggle.Foreground = new SolidColorBrush(Color.FromRgb(0xB9, 0xC8, 0xDA));
@@ -298,7 +298,7 @@ namespace DllFix.Ui
             Grid.SetColumn(_logToggle, 2);
             ll.Children.Add(_logToggle);
             lg.Children.Add(ll);
-            _logBox.Background = System.Windows.Media.Brushes.Transparent; _logBox.Foreground = new SolidColorBrush(Color.FromRgb(0xB7, 0xC6, 0xDA));
+            _logBox.Background = Brushes.Transparent; _logBox.Foreground = new SolidColorBrush(Color.FromRgb(0xB7, 0xC6, 0xDA));
             _logBox.BorderThickness = new Thickness(0); _logBox.FontFamily = new FontFamily("Consolas"); _logBox.FontSize = 11.5;
             _logBox.IsReadOnly = true; _logBox.Margin = new Thickness(0, 6, 0, 0); _logBox.Visibility = Visibility.Collapsed;
             _logBox.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
@@ -323,7 +323,7 @@ namespace DllFix.Ui
             var b = new Border { Width = 194, Height = 82, Margin = new Thickness(0, 0, 12, 0), Background = Theme.Card, CornerRadius = new CornerRadius(18), BorderBrush = Theme.CardLine, BorderThickness = new Thickness(1), Padding = new Thickness(18, 12, 18, 12) };
             var sp = new StackPanel();
             var t = new TextBlock { Text = title, FontSize = 12, Foreground = Theme.TextMuted };
-            value.Text = "—"; value.FontSize = 20; value.FontWeight = System.Windows.FontWeights.SemiBold; value.Foreground = new SolidColorBrush(accent); value.Margin = new Thickness(0, 6, 0, 0);
+            value.Text = "—"; value.FontSize = 20; value.FontWeight = FontWeights.SemiBold; value.Foreground = new SolidColorBrush(accent); value.Margin = new Thickness(0, 6, 0, 0);
             sp.Children.Add(t); sp.Children.Add(value);
             b.Child = sp;
             return b;
@@ -337,8 +337,8 @@ namespace DllFix.Ui
         {
             b.Content = text; b.Height = 30; b.Padding = new Thickness(16, 0, 16, 0); b.FontSize = 12.5; b.Cursor = Cursors.Hand;
             b.BorderThickness = new Thickness(1);
-            b.Foreground = active ? System.Windows.Media.Brushes.White : Theme.TextBody;
-            b.Background = active ? Theme.PrimarySoft : System.Windows.Media.Brushes.White;
+            b.Foreground = active ? Brushes.White : Theme.TextBody;
+            b.Background = active ? Theme.PrimarySoft : Brushes.White;
             b.BorderBrush = active ? Theme.PrimarySoft : Theme.CardLine;
         }
 
@@ -349,10 +349,10 @@ namespace DllFix.Ui
         private void StyleBtn(Button b, string text, bool primary)
         {
             b.Content = text; b.Height = 34; b.MinWidth = 104; b.Margin = new Thickness(8, 0, 0, 0);
-            b.Padding = new Thickness(14, 0, 14, 0); b.FontSize = 12.5; b.FontWeight = System.Windows.FontWeights.SemiBold; b.Cursor = Cursors.Hand;
+            b.Padding = new Thickness(14, 0, 14, 0); b.FontSize = 12.5; b.FontWeight = FontWeights.SemiBold; b.Cursor = Cursors.Hand;
             b.BorderThickness = new Thickness(primary ? 0 : 1);
-            b.Foreground = primary ? System.Windows.Media.Brushes.White : Theme.Primary;
-            b.Background = primary ? Theme.PrimarySoft : System.Windows.Media.Brushes.White;
+            b.Foreground = primary ? Brushes.White : Theme.Primary;
+            b.Background = primary ? Theme.PrimarySoft : Brushes.White;
             b.BorderBrush = Theme.Primary;
         }
 
@@ -407,7 +407,7 @@ namespace DllFix.Ui
             s.Setters.Add(new Setter(PaddingProperty, new Thickness(0)));
             s.Setters.Add(new Setter(MarginProperty, new Thickness(0)));
             s.Setters.Add(new Setter(HorizontalContentAlignmentProperty, HorizontalAlignment.Stretch));
-            s.Setters.Add(new Setter(BackgroundProperty, System.Windows.Media.Brushes.White));
+            s.Setters.Add(new Setter(BackgroundProperty, Brushes.White));
             return s;
         }
 
@@ -544,7 +544,7 @@ namespace DllFix.Ui
                 {
                     // OK relaunches elevated and stops here. Cancel falls through and goes on with
                     // the same ticked list after a status note with the count.
-                    if (Dlg.Confirm("需要管理员权限", Str.F("清理系统缓存（Windows\\Temp、更新缓存、日志等）需要管理员权限。\n\n确定 = 以管理员身份重新启动\n取消 = 只清理当前用户可写的项（跳过 {0} 项）", new object[] { elev })))
+                    if (Dlg.Confirm("需要管理员权限", Str.F("清理系统缓存（Windows\\Temp、更新缓存、日志等）需要管理员权限。\n\n确定 = 以管理员身份重新启动\n取消 = 只清理当前用户可写的项（跳过 {0} 项）", elev)))
                     { CleanEngine.RelaunchElevated(); return; }
                     Report(string.Format("未提权：将跳过 {0} 个需要管理员权限的项", elev), 0, false);
                 }
@@ -578,17 +578,15 @@ namespace DllFix.Ui
                         freed = CleanEngine.CleanCaches(picked, (pct, msg) => Report(msg, pct, true), s => Dispatcher.BeginInvoke((Action)(() => LogLine(s))));
                     }
                     catch (Exception ex) { err = ex.ToString(); DllFix.Core.Log.Error("clean crashed", ex); }
-                    // Copies of the final values for the UI closure.
-                    long freedFinal = freed; string errFinal = err;
                     Dispatcher.BeginInvoke((Action)(() =>
                     {
                         EnterBusy(false); UpdateStats();
-                        if (errFinal != null)
+                        if (err != null)
                         {
                             // Only the first line of the exception text goes on the status line;
                             // the dialog shows the full text.
-                            Report("清理中断：" + errFinal.Split('\n')[0], 0, false);
-                            Dlg.Error("清理失败", "清理过程中出现异常，已停止：\n" + errFinal);
+                            Report("清理中断：" + err.Split('\n')[0], 0, false);
+                            Dlg.Error("清理失败", "清理过程中出现异常，已停止：\n" + err);
                             return;
                         }
                         long freeAfter = CleanEngine.DiskFree();
@@ -596,17 +594,17 @@ namespace DllFix.Ui
                         // GB after gives +2.5 GB. A negative result, e.g. when other writes used
                         // space in the meantime, is shown as +0.
                         long delta = freeAfter - _freeBeforeAction;
-                        Report("清理完成，释放 " + CleanEngine.FormatSize(freedFinal), 0, false);
+                        Report("清理完成，释放 " + CleanEngine.FormatSize(freed), 0, false);
                         // A count of zero or less takes the nothing-freed dialog instead of the
                         // summary with sizes.
-                        if (freedFinal <= 0)
+                        if (freed <= 0)
                         {
                             Dlg.Info("没有可释放的内容", "没有可释放的内容：文件可能正被占用、已在上次清理过，或当前权限不足。\n未被删除的文件不会影响正常使用。");
                         }
                         else
                         {
                             Dlg.Info("清理完成", string.Format("统计释放：{0}\nC 盘可用：{1} → {2}（实际 +{3}）\n\n详情见日志面板。",
-                                CleanEngine.FormatSize(freedFinal),
+                                CleanEngine.FormatSize(freed),
                                 CleanEngine.FormatSize(_freeBeforeAction),
                                 CleanEngine.FormatSize(freeAfter),
                                 CleanEngine.FormatSize(delta < 0 ? 0 : delta)));

@@ -143,12 +143,12 @@ namespace DllFix.Ui
                     s.Status.Text = string.Format("共 {0} 项，缺失 {1} 项", last.Count, miss);
                     // Red when items are missing and green when all are present; RunCheck uses the
                     // same two colors.
-                    s.Status.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(208, 90, 90));
+                    s.Status.Foreground = new SolidColorBrush(Color.FromRgb(208, 90, 90));
                 }
                 else
                 {
                     s.Status.Text = string.Format("共 {0} 项，全部正常", last.Count);
-                    s.Status.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(30, 154, 90));
+                    s.Status.Foreground = new SolidColorBrush(Color.FromRgb(30, 154, 90));
                 }
                 s.List.ItemsSource = show;
                 s.List.Visibility = Visibility.Visible;
@@ -237,15 +237,15 @@ namespace DllFix.Ui
             };
             // StatCard writes its initial text into these shared TextBlocks, which UpdateSummary
             // later overwrites.
-            statsRow.Children.Add(StatCard("已检查项", _sumTotal, System.Windows.Media.Color.FromRgb(31, 111, 224)));
-            statsRow.Children.Add(StatCard("缺失合计", _sumMissing, System.Windows.Media.Color.FromRgb(208, 90, 90)));
-            statsRow.Children.Add(StatCard("可清理空间", _sumFree, System.Windows.Media.Color.FromRgb(30, 154, 90)));
+            statsRow.Children.Add(StatCard("已检查项", _sumTotal, Color.FromRgb(31, 111, 224)));
+            statsRow.Children.Add(StatCard("缺失合计", _sumMissing, Color.FromRgb(208, 90, 90)));
+            statsRow.Children.Add(StatCard("可清理空间", _sumFree, Color.FromRgb(30, 154, 90)));
             Grid.SetRow(statsRow, 1);
             root.Children.Add(statsRow);
 
             // 进度（默认隐藏）
-            _barHost.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(247, 250, 255));
-            _barHost.BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(231, 239, 251));
+            _barHost.Background = new SolidColorBrush(Color.FromRgb(247, 250, 255));
+            _barHost.BorderBrush = new SolidColorBrush(Color.FromRgb(231, 239, 251));
             _barHost.BorderThickness = new Thickness(1);
             _barHost.CornerRadius = new CornerRadius(12);
             _barHost.Padding = new Thickness(14, 10, 14, 10);
@@ -266,7 +266,7 @@ namespace DllFix.Ui
             // The 0 to 100 range matches the percent SetProgress receives.
             _bar.Minimum = 0; _bar.Maximum = 100; _bar.Value = 0;
             _bar.Foreground = Theme.PrimarySoft;
-            _bar.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(230, 236, 246));
+            _bar.Background = new SolidColorBrush(Color.FromRgb(230, 236, 246));
             _bar.BorderThickness = new Thickness(0);
             _bar.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(_bar, 1);
@@ -328,7 +328,7 @@ namespace DllFix.Ui
         /// Styles the caller's TextBlock in place and sets a dash, so the field stays the same
         /// object UpdateSummary writes to.
         /// </summary>
-        private Border StatCard(string title, TextBlock value, System.Windows.Media.Color accent)
+        private Border StatCard(string title, TextBlock value, Color accent)
         {
             Border b = new Border
             {
@@ -381,7 +381,7 @@ namespace DllFix.Ui
             Border gl = new Border
             {
                 Width = 34, Height = 34, CornerRadius = new CornerRadius(10),
-                Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(234, 242, 255))
+                Background = new SolidColorBrush(Color.FromRgb(234, 242, 255))
             };
             TextBlock gi = new TextBlock
             {
@@ -474,7 +474,7 @@ namespace DllFix.Ui
             b.BorderThickness = new Thickness(primary ? 0 : 1);
             b.BorderBrush = Theme.Primary;
             b.Foreground = primary ? Brushes.White : Theme.Primary;
-            b.Background = primary ? (Brush)Theme.PrimarySoft : Brushes.White;
+            b.Background = primary ? Theme.PrimarySoft : Brushes.White;
         }
 
         private DataTemplate RowTemplate()
@@ -648,7 +648,7 @@ namespace DllFix.Ui
                     {
                         s.Checked = true;
                         s.Status.Text = "可释放 " + CleanEngine.FormatSize(bytes);
-                        s.Status.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(30, 154, 90));
+                        s.Status.Foreground = new SolidColorBrush(Color.FromRgb(30, 154, 90));
                         s.List.ItemsSource = caches;
                         s.List.Visibility = Visibility.Visible;
                         s.List.Height = 150;
@@ -704,12 +704,12 @@ namespace DllFix.Ui
                     if (miss > 0)
                     {
                         s.Status.Text = string.Format("共 {0} 项，缺失 {1} 项", total, miss);
-                        s.Status.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(208, 90, 90));
+                        s.Status.Foreground = new SolidColorBrush(Color.FromRgb(208, 90, 90));
                     }
                     else
                     {
                         s.Status.Text = string.Format("共 {0} 项，全部正常", total);
-                        s.Status.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(30, 154, 90));
+                        s.Status.Foreground = new SolidColorBrush(Color.FromRgb(30, 154, 90));
                     }
                     s.List.ItemsSource = show;
                     s.List.Visibility = Visibility.Visible;
@@ -729,7 +729,7 @@ namespace DllFix.Ui
                 Dispatcher.BeginInvoke(new Action(delegate
                 {
                     s.Status.Text = "检查失败";
-                    s.Status.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(208, 90, 90));
+                    s.Status.Foreground = new SolidColorBrush(Color.FromRgb(208, 90, 90));
                     s.CheckBtn.IsEnabled = true;
                     s.Busy = false;
                     if (!_busyAll) SetProgress(false, 0, null);

@@ -61,7 +61,7 @@ namespace DllFix.Ui
             {
                 ItemsSource = entries,
                 BorderThickness = new Thickness(1),
-                Background = System.Windows.Media.Brushes.White
+                Background = Brushes.White
             };
             // The row template is parsed from XAML at runtime. The presentation namespace is
             // required, or XamlReader cannot resolve the elements. It binds Target, SizeText and
@@ -78,7 +78,7 @@ namespace DllFix.Ui
             Grid.SetRow(lb, 1);
             panel.Children.Add(lb);
 
-            var actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
+            var actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
             var btnRestore = new Button { Content = "还原选中", Width = 108, Height = 34, Margin = new Thickness(0, 0, 8, 0) };
             var btnClose = new Button { Content = "关闭", Width = 88, Height = 34 };
             btnClose.Click += delegate { w.Close(); };

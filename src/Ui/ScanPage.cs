@@ -800,8 +800,6 @@ namespace DllFix.Ui
                         }));
                     }
 
-                    int totalItems = dedup.Count;
-                    int absentFinal = absent;
                     // Posted last at the same priority, so it runs after every batch callback
                     // above and sees final states.
                     Dispatcher.BeginInvoke((Action)(() =>
@@ -840,7 +838,7 @@ namespace DllFix.Ui
                         // Reads the local trust object, not the field, so the message matches the
                         // trust set loaded in this scan.
                         string mark = trust.CanRepair ? "" : "（只读：目录未通过完整性校验）";
-                        Report(string.Format("扫描完成：共 {0} 项，缺失/待修复 {1} 项{2}", totalItems, absentFinal, mark), 100, false);
+                        Report(string.Format("扫描完成：共 {0} 项，缺失/待修复 {1} 项{2}", dedup.Count, absent, mark), 100, false);
                     }));
                 }
                 catch (Exception ex)
@@ -1011,7 +1009,7 @@ namespace DllFix.Ui
                         if (engine.Failed > 0)
                         {
                             // Point the user at the reason instead of a bare "X failed".
-                            var sb = new System.Text.StringBuilder();
+                            var sb = new StringBuilder();
                             int shown = 0;
                             // Lists at most five failed items in picked order; 8 failures gives
                             // five lines plus a closing line with the total of 8.

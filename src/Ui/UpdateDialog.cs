@@ -41,7 +41,7 @@ namespace DllFix.Ui
             // Kept off the taskbar and above other windows, so it stays visible during the
             // download.
             ShowInTaskbar = false;
-            this.Topmost = true;
+            Topmost = true;
 
             var root = new Border
             {
