@@ -86,7 +86,7 @@ namespace DllFix
             // that each report file below can go into it.
             Paths.EnsureDir(Paths.LogDir);
             Log.Init();
-            // v1.4.1: 进程级 TLS 钉扎 + 全部 HTTPS 显式 TLS1.2。
+            // 进程级 TLS 钉扎 + 全部 HTTPS 显式 TLS1.2。
             // 放在所有网络入口（含自测/诊断子命令）之前。
             TlsPin.Install();
 
@@ -537,7 +537,7 @@ namespace DllFix
             return exit;
         }
 
-        // v1.2.1: payload-layer self-test, offline, no network, no system writes. Builds sealed-
+        // Payload-layer self-test, offline, no network, no system writes. Builds sealed-
         // envelope fixtures and plain fixtures, then drives Payload.Normalize and asserts the
         // result for each case. Non-envelope payloads must never come out as usable material.
         private static int PayloadSelfTest()
